@@ -180,6 +180,7 @@ namespace TelroTra
                           footLine6Header     = footLine6Header + (char)27 + "a" + (char)(2);
                       }
                   }
+                  footLine6Header         = footLine6Header + (char)27 + "a" + (char)(1);
 
                   if (TxnType == "CardValue")
                   {
