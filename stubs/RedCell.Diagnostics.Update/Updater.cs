@@ -25,7 +25,7 @@ namespace RedCell.Diagnostics.Update
 
         private void Check()
         {
-            Version running = (Assembly.GetEntryAssembly() ?? Assembly.GetExecutingAssembly()).GetName().Version;
+            Version running = Assembly.GetEntryAssembly().GetName().Version;
             string manifest = ConfigurationManager.AppSettings["updatemanifest"];
             if (string.IsNullOrEmpty(manifest))
             {
