@@ -185,6 +185,7 @@ namespace TelroTra
         {
             IntPtr pBytes;
             Int32 dwCount;
+            bool success = false;
 
             // How many characters are in the string?
             dwCount = szString.Length;
@@ -192,9 +193,9 @@ namespace TelroTra
             // the string to ANSI text.
             pBytes = Marshal.StringToCoTaskMemAnsi(szString);
             // Send the converted ANSI string to the printer.
-            SendBytesToPrinter(szPrinterName, pBytes, dwCount);
+            success = SendBytesToPrinter(szPrinterName, pBytes, dwCount);
             Marshal.FreeCoTaskMem(pBytes);
-            return true;
+            return success;
         }
 
 

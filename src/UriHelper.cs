@@ -18,12 +18,12 @@ namespace TelroTra
 
             if (uri.Query.Length == 0)
                 return new Dictionary<string, string>();
-            string query = Uri.UnescapeDataString(uri.Query.TrimStart('?'));
+            string query = uri.Query.TrimStart('?');
             return query
                                 .Split(new[] { '&', ';' }, StringSplitOptions.RemoveEmptyEntries)
                                 .Select(parameter => parameter.Split(new[] { '=' }, StringSplitOptions.RemoveEmptyEntries))
-                                .GroupBy(parts => parts[0],
-                                         parts => parts.Length > 2 ? string.Join("=", parts, 1, parts.Length - 1) : (parts.Length > 1 ? parts[1] : ""))
+                                .GroupBy(parts => Uri.UnescapeDataString(parts[0]),
+                                         parts => Uri.UnescapeDataString(parts.Length > 2 ? string.Join("=", parts, 1, parts.Length - 1) : (parts.Length > 1 ? parts[1] : "")))
                                 .ToDictionary(grouping => grouping.Key,
                                               grouping => string.Join(",", grouping)
                                               );

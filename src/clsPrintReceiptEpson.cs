@@ -167,6 +167,7 @@ namespace TelroTra
                     {
                         if (!string.IsNullOrEmpty(QueryString["RPIN"]) && (QueryString["RPIN"].Length > 0))
                         {
+                            strTmp1 += (char)27 + "d" + (char)1;
                             strTmp1 = strTmp1 + "Rewards PIN # " + QueryString["RPIN"];
                             strTmp1 += (char)27 + "d" + (char)2;
                         }
@@ -278,7 +279,7 @@ namespace TelroTra
                         if (QueryString.ContainsKey("Gratuity"))
                             if (!string.IsNullOrEmpty(QueryString["Gratuity"]))
                                 if ((QueryString["Gratuity"].Length > 0))
-                                    if (QueryString["Gratuity"] != "0" && QueryString["SpecialType"].Replace("'", "''") == "PreAuth")
+                                    if (QueryString["Gratuity"] != "0" && QueryString.ContainsKey("SpecialType") && QueryString["SpecialType"].Replace("'", "''") == "PreAuth")
                                     { // handle gratuity if there
                                         strTmp1 = strTmp1 + "--------";
 
@@ -339,7 +340,7 @@ namespace TelroTra
                             if (HeaderText == "1")
                                 cCSignText = "Yes";
                             else
-                                if (QueryString["PaymentDesc" + j.ToString()].Substring(0, 4) == "Cash")
+                                if (QueryString["PaymentDesc" + j.ToString()].StartsWith("Cash", StringComparison.Ordinal))
                             {
                                 r = (short)(10 - QueryString["Change" + j.ToString()].Length);
                                 t3 = "";
@@ -349,7 +350,7 @@ namespace TelroTra
                                 strTmp1 += (char)27 + "d" + (char)1;
                             }
                             else
-                                if (QueryString["PaymentDesc" + j.ToString()].Substring(0, 4) == "Cred")
+                                if (QueryString["PaymentDesc" + j.ToString()].StartsWith("Cred", StringComparison.Ordinal))
                             {
                                 r = (short)(10 - QueryString["ApprovalCode" + j.ToString()].Length);
                                 t3 = "";
@@ -360,7 +361,7 @@ namespace TelroTra
                                 cCSignText = "Yes";
                             }
                             else
-                                    if (QueryString["PaymentDesc" + j.ToString()].Substring(0, 4) == "Gift")
+                                    if (QueryString["PaymentDesc" + j.ToString()].StartsWith("Gift", StringComparison.Ordinal))
                             {
                                 r = (short)(10 - QueryString["Balance" + j.ToString()].Length);
                                 t3 = "";
@@ -414,7 +415,7 @@ namespace TelroTra
                         bSuccess = RawPrinterHelper.SendBytesToPrinter(_printername, pUnmanagedBytes, result.Length);
                         // release unmanaged memory
                         Marshal.FreeCoTaskMem(pUnmanagedBytes);
-                        t1 = strHeaderLn2 + strHeaderLn3 + strHeaderLn4 + strHeaderLn5;
+                        t1 = strBanner + strHeaderLn2 + strHeaderLn3 + strHeaderLn4 + strHeaderLn5;
                     }
                     else
                         t1 = strBanner + strHeaderLn1 + strHeaderLn2 + strHeaderLn3 + strHeaderLn4 + strHeaderLn5;
@@ -619,7 +620,7 @@ namespace TelroTra
             // Restore the line spacing to the default of 30 dots
             bw.Write((char)27);
             bw.Write((char)51);
-            bw.Write(30);
+            bw.Write(Convert.ToByte(30));
 
 
         }

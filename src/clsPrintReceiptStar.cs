@@ -145,13 +145,13 @@ namespace TelroTra
                   string footLine3Header   = QueryString["HeaderLn3"];
                   footLine3Header          = footLine3Header + (char)27 + "a" + (char)(1);
                   string footLine4Header = "";
-                  if (!string.IsNullOrEmpty (QueryString["HeaderLn4"]) & QueryString["HeaderLn4"].Length > 0)
+                  if (!string.IsNullOrEmpty (QueryString["HeaderLn4"]) && QueryString["HeaderLn4"].Length > 0)
                   {
                       footLine4Header      = QueryString["HeaderLn4"];
                       footLine4Header      = footLine4Header + (char)27 + "a" + (char)(1);
                   }
                   string footLine5Header = "";
-                  if (!string.IsNullOrEmpty(QueryString["HeaderLn5"]) & QueryString["HeaderLn5"].Length > 0)
+                  if (!string.IsNullOrEmpty(QueryString["HeaderLn5"]) && QueryString["HeaderLn5"].Length > 0)
                   {
                       footLine5Header      = QueryString["HeaderLn5"];
                       footLine5Header      = footLine5Header + (char)27 + "a" + (char)(1);
@@ -160,7 +160,7 @@ namespace TelroTra
 
                   if (QueryString.ContainsKey("InvoiceNum") && !string.IsNullOrEmpty(QueryString["InvoiceNum"]))
                   {
-                      if (!string.IsNullOrEmpty(QueryString["InvoiceNum"]) & QueryString["InvoiceNum"].Length > 0)
+                      if (!string.IsNullOrEmpty(QueryString["InvoiceNum"]) && QueryString["InvoiceNum"].Length > 0)
                       {
                           footLine6Header += "Inv# " + QueryString["InvoiceNum"];
                           footLine6Header = footLine6Header + (char)27 + "a" + (char)(1);
@@ -176,6 +176,7 @@ namespace TelroTra
                   {
                       if (!string.IsNullOrEmpty(QueryString["RPIN"]) && QueryString["RPIN"].Length > 0)
                       {
+                          footLine6Header     = footLine6Header + (char)27 + "a" + (char)(1);
                           footLine6Header     = footLine6Header + "Rewards PIN # " + QueryString["RPIN"];
                           footLine6Header     = footLine6Header + (char)27 + "a" + (char)(2);
                       }
@@ -282,8 +283,8 @@ namespace TelroTra
                       footLine6Header = footLine6Header + (char)27 + "a" + (char)(1);
 
                       if (QueryString.ContainsKey("Gratuity"))
-                      if (!string.IsNullOrEmpty(QueryString["Gratuity"]) & QueryString["Gratuity"].Length > 0)
-                      if (QueryString["Gratuity"] != "0" && QueryString["SpecialType"].Replace("'","''") == "PreAuth")
+                      if (!string.IsNullOrEmpty(QueryString["Gratuity"]) && QueryString["Gratuity"].Length > 0)
+                      if (QueryString["Gratuity"] != "0" && QueryString.ContainsKey("SpecialType") && QueryString["SpecialType"].Replace("'","''") == "PreAuth")
                       {
                           footLine6Header = footLine6Header + "--------";
                           
@@ -339,7 +340,7 @@ namespace TelroTra
                           footLine6Header = footLine6Header + (char)27 + "a" + (char)(1);
                           if (CopyToSign == "1")
                               PrintSig = "Yes";
-                          else if (QueryString["PaymentDesc" + I.ToString()].Substring(0, 4) == "Cash")
+                          else if (QueryString["PaymentDesc" + I.ToString()].StartsWith("Cash", StringComparison.Ordinal))
                           {
                               SpaceCount = 10 - QueryString["Change" + I.ToString()].Length;
                               spaces = "";
@@ -348,7 +349,7 @@ namespace TelroTra
                               footLine6Header = footLine6Header + "Change:" + spaces + "$" + QueryString["Change" + I.ToString()];
                               footLine6Header = footLine6Header + (char)27 + "a" + (char)(1);
                           }
-                          else if (QueryString["PaymentDesc" + I.ToString()].Substring(0, 6) == "Credit")
+                          else if (QueryString["PaymentDesc" + I.ToString()].StartsWith("Credit", StringComparison.Ordinal))
                           {
                               SpaceCount = 10 - QueryString["ApprovalCode" + I.ToString()].Length;
                               spaces = "";
@@ -358,7 +359,7 @@ namespace TelroTra
                               footLine6Header = footLine6Header + (char)27 + "a" + (char)(1);
                               PrintSig = "Yes";
                           }
-                          else if (QueryString["PaymentDesc" + I.ToString()].Substring(0, 4) == "Gift")
+                          else if (QueryString["PaymentDesc" + I.ToString()].StartsWith("Gift", StringComparison.Ordinal))
                           {
                               SpaceCount = 10 - QueryString["Balance" + I.ToString()].Length;
                               spaces = "";
@@ -389,15 +390,15 @@ namespace TelroTra
                       footLine4 = QueryString["FooterLn4"];
                       footLine4 = footLine4 + (char)27 + "a" + (char)(1);
                       footLine5 = "";
-                      if (!string.IsNullOrEmpty(QueryString["FooterLn5"]) & QueryString["FooterLn5"].Length > 0)
+                      if (!string.IsNullOrEmpty(QueryString["FooterLn5"]) && QueryString["FooterLn5"].Length > 0)
                       {
                           footLine5 = QueryString["FooterLn5"];
                           footLine5 = footLine5 + (char)27 + "a" + (char)(3);
                       }
                   }
-                  if (QueryString["HeaderLn1"].Substring(0, 8) == "Glow Spa")
+                  if (QueryString["HeaderLn1"].StartsWith("Glow Spa", StringComparison.Ordinal))
                   {
-                        prtBodyLine = "" + footLine2Header + footLine3Header + footLine4Header + footLine5Header;
+                        prtBodyLine = "" + prtInitSpecialFeatures + footLine2Header + footLine3Header + footLine4Header + footLine5Header;
                   }
                   else
                         prtBodyLine = "" + prtInitSpecialFeatures + PrintThis + footLine2Header + footLine3Header + footLine4Header + footLine5Header;
@@ -567,7 +568,7 @@ namespace TelroTra
 
             bw.Write(AsciiControlChars.Escape); // ESC 
             bw.Write('3');
-            bw.Write(30);      // Revert to typical line feed density.
+            bw.Write(Convert.ToByte(30));      // Revert to typical line feed density.
         }
 
         static string GetLogoStarIII()
@@ -694,6 +695,9 @@ namespace TelroTra
                 public void PrintReceipt(List<ReceiptItem> _Lines, long _ReceiptID, string[] _sString)
                 {
                     mPrinterName = "Star TSP100 Cutter (TSP143)";
+                    string spoolit = System.Configuration.ConfigurationManager.AppSettings["printername"];
+                    if (!string.IsNullOrEmpty(spoolit)) mPrinterName = spoolit;
+                    Document.PrinterSettings.PrinterName = mPrinterName;
 
                     Document.PrintPage += new System.Drawing.Printing.PrintPageEventHandler(Receipt_Print);
                     try
@@ -707,6 +711,7 @@ namespace TelroTra
                     catch (Exception ex)
                     {
                         mLastException = ex;
+                        throw;
                     }
                 }
 
@@ -723,6 +728,7 @@ namespace TelroTra
                     Image image1 = Image.FromFile(@"\inetpub\wwwroot\Epson\Black.bmp");
 
                     AddImageWithSize(ref image1, ref Page,(3*image1.Width/4),(3*image1.Height/4));
+                    image1.Dispose();
                     AddBlankLine(1);
 
                     foreach (String Line in sString)
@@ -730,13 +736,13 @@ namespace TelroTra
                         string trimString = Line;
                         if (!string.IsNullOrEmpty(trimString))
                         {
-                        if ((!string.IsNullOrEmpty(trimString)) && (trimString.Substring(0, 2) == "|2"))
+                        if ((!string.IsNullOrEmpty(trimString)) && (trimString.StartsWith("|2", StringComparison.Ordinal)))
                         {
                             AddBlankLine(2);
                             trimString = trimString.Replace("|2", "");
                         }
 
-                        if ((!string.IsNullOrEmpty(trimString)) && trimString.Substring(0, 2) == "|3")
+                        if ((!string.IsNullOrEmpty(trimString)) && trimString.StartsWith("|3", StringComparison.Ordinal))
                         {
                             AddBlankLine(3);
                             trimString = trimString.Replace("|3", "");
@@ -747,7 +753,7 @@ namespace TelroTra
                             string tmpString = trimString.Substring(0, trimString.LastIndexOf("$")-1);
 
                             AddTextNoLineFeed(tmpString, ref printFont, ref Page);
-                            tmpString = trimString.Substring(Line.LastIndexOf("$"));
+                            tmpString = trimString.Substring(trimString.LastIndexOf("$"));
                             AddTextRight(tmpString, ref printFont, ref Page);
                         }
 
@@ -776,6 +782,7 @@ namespace TelroTra
                         IntPtr unmanagedPointer = new IntPtr(0);
                         y = y + (lineOffset * _Lines);
                         unmanagedPointer = Marshal.AllocCoTaskMem(_Lines); 
+                        Marshal.FreeCoTaskMem(unmanagedPointer);
         
                 }
             private void AddDivider(ref Font _Font, ref PrintPageEventArgs _Page)

@@ -44,11 +44,12 @@ namespace TelroTra.Tests
         [Fact]
         public void DecodeQueryParametersRules()
         {
-            var query = UriHelper.DecodeQueryParameters(new Uri("http://localhost/p?a=1&a=2&b=x=y&c&d="));
+            var query = UriHelper.DecodeQueryParameters(new Uri("http://localhost/p?a=1&a=2&b=x=y&c&d=&e=Fish%20%26%20Chips%3B%3D"));
             Assert.Equal("1,2", query["a"]);
             Assert.Equal("x=y", query["b"]);
             Assert.Equal("", query["c"]);
             Assert.Equal("", query["d"]);
+            Assert.Equal("Fish & Chips;=", query["e"]);
             Assert.Empty(UriHelper.DecodeQueryParameters(new Uri("http://localhost/p")));
             Assert.Throws<ArgumentNullException>(() => UriHelper.DecodeQueryParameters(null));
         }

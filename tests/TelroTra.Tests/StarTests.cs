@@ -1,16 +1,18 @@
 using System;
+using System.IO;
 using System.Linq;
+using System.Net;
 using System.Text.RegularExpressions;
 using Xunit;
 
 namespace TelroTra.Tests
 {
-    // The Star receipt draws a page through the default CUPS printer and sends its lines as raw text.
+    // The Star receipt draws a page on the CUPS printer named by printername and sends its lines there as raw text.
     [Collection("server")]
     public class StarTests
     {
         private const string Path = "Star/printreceipt.aspx";
-        private const string Star = "Star TSP100 Cutter (TSP143)";
+        private const string Printer = "Receipt_Printer";
         private const string Drawer = "\x1b" + "p`x";
         private readonly ServerFixture _server;
 
@@ -23,7 +25,7 @@ namespace TelroTra.Tests
         public void SalePrintsLinesThenKicksDrawer()
         {
             var sent = _server.Print(Path, "DrawerKick=True");
-            string[] lines = sent(Star).Split('\n');
+            string[] lines = sent(Printer).Split('\n');
             string[] expected = {
                 "Corner Bakery", "1 Main St", "Springfield", "Sales Rep: Ann", "Date: 2026-12-18", "Ticket # 1001",
                 "2   Latte" + new string(' ', 28) + "$7.00", "1   Muffin" + new string(' ', 27) + "$3.26",
@@ -37,21 +39,44 @@ namespace TelroTra.Tests
                 Assert.True(found >= 0, "lacks the line " + line);
                 at = found + 1;
             }
-            Assert.Equal(Drawer, sent("Receipt Printer"));
+            Assert.EndsWith("MERCHANT COPY\n\n\x1b" + "d\x01" + Drawer, sent(Printer));
         }
 
         [Fact]
         public void RefundCopiesAndNoSale()
         {
-            var refund = _server.Print(Path, "TxnType=Refund");
-            Assert.Contains("**************  REFUND  **************", refund(Star));
-            Assert.Equal("", refund("Receipt Printer"));
+            string refund = _server.Print(Path, "TxnType=Refund")(Printer);
+            Assert.Contains("**************  REFUND  **************", refund);
+            Assert.DoesNotContain(Drawer, refund);
+            // a store whose logo stands for its first header line
+            Assert.Contains("**************  REFUND  **************", _server.Print(Path, "TxnType=Refund", "HeaderLn1=Glow Spa")(Printer));
 
-            Assert.Equal(2, Regex.Matches(_server.Print(Path, "Copies=2")(Star), "MERCHANT COPY").Count);
+            Assert.Equal(2, Regex.Matches(_server.Print(Path, "Copies=2")(Printer), "MERCHANT COPY").Count);
 
-            var noSale = _server.Print(Path, "Action=NoSale");
-            Assert.Equal("", noSale(Star));
-            Assert.Equal(Drawer, noSale("Receipt Printer"));
+            Assert.Equal(Drawer, _server.Print(Path, "Action=NoSale")(Printer));
+        }
+
+        [Fact]
+        public void ShortFieldsAndGratuityWithoutSpecialType()
+        {
+            string sent = _server.Print(Path, "HeaderLn1=Cafe", "PaymentDesc1=EBT", "Gratuity=2.00")(Printer);
+            Assert.Contains("Cafe\n", sent);
+            Assert.Contains("\nEBT\n", sent);
+            Assert.DoesNotContain("Gratuity", sent);
+        }
+
+        [Fact]
+        public void PrintFailureIsAnError()
+        {
+            File.Move(@"\inetpub\wwwroot\Epson\Black.bmp", "logo.bmp");
+            try
+            {
+                Assert.Throws<WebException>(() => _server.Print(Path));
+            }
+            finally
+            {
+                File.Move("logo.bmp", @"\inetpub\wwwroot\Epson\Black.bmp");
+            }
         }
     }
 }
