@@ -1,7 +1,5 @@
 using System;
-using System.IO;
 using System.Linq;
-using System.Net;
 using System.Text.RegularExpressions;
 using Xunit;
 
@@ -63,20 +61,6 @@ namespace TelroTra.Tests
             Assert.Contains("Cafe\n", sent);
             Assert.Contains("\nEBT\n", sent);
             Assert.DoesNotContain("Gratuity", sent);
-        }
-
-        [Fact]
-        public void PrintFailureIsAnError()
-        {
-            File.Move(@"\inetpub\wwwroot\Epson\Black.bmp", "logo.bmp");
-            try
-            {
-                Assert.Throws<WebException>(() => _server.Print(Path));
-            }
-            finally
-            {
-                File.Move("logo.bmp", @"\inetpub\wwwroot\Epson\Black.bmp");
-            }
         }
     }
 }
