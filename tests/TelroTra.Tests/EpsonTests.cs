@@ -24,7 +24,7 @@ namespace TelroTra.Tests
         [Fact]
         public void SalePrintsEachCopyThenKicksDrawer()
         {
-            string sent = _server.Print(Path, "Copies=2", "DrawerKick=True")("Receipt_Printer");
+            string sent = _server.Print(Path, "Copies=2", "DrawerKick=True")(ServerFixture.Printer);
             string[] parts = sent.Split(new[] { Cut }, StringSplitOptions.None);
             Assert.Equal(3, parts.Length);
             Assert.Equal(Drawer, parts[2]);
@@ -53,24 +53,24 @@ namespace TelroTra.Tests
         [Fact]
         public void NoSaleOnlyKicksDrawer()
         {
-            Assert.Equal(Drawer, _server.Print(Path, "Action=NoSale")("Receipt_Printer"));
+            Assert.Equal(Drawer, _server.Print(Path, "Action=NoSale")(ServerFixture.Printer));
         }
 
         [Fact]
         public void TransactionTypesAndCopies()
         {
-            string refund = _server.Print(Path, "TxnType=Refund", "Copies=")("Receipt_Printer");
+            string refund = _server.Print(Path, "TxnType=Refund", "Copies=")(ServerFixture.Printer);
             Assert.Contains("**************  REFUND  **************", refund);
             Assert.Single(refund.Split(new[] { Cut }, StringSplitOptions.RemoveEmptyEntries));
 
-            string card = _server.Print(Path, "TxnType=CardValue", "CardNo=4242", "CardStatus=Active")("Receipt_Printer");
+            string card = _server.Print(Path, "TxnType=CardValue", "CardNo=4242", "CardStatus=Active")(ServerFixture.Printer);
             Assert.Contains("Ticket # 1001", card);
             Assert.Contains("Card ending 4242: Active", card);
             Assert.DoesNotContain("Latte", card);
 
-            Assert.DoesNotContain("Gratuity", _server.Print(Path, "Gratuity=2.00", "PaymentDesc1=EBT")("Receipt_Printer"));
+            Assert.DoesNotContain("Gratuity", _server.Print(Path, "Gratuity=2.00", "PaymentDesc1=EBT")(ServerFixture.Printer));
 
-            string preAuth = _server.Print(Path, "SpecialType=PreAuth", "Gratuity=2.00")("Receipt_Printer");
+            string preAuth = _server.Print(Path, "SpecialType=PreAuth", "Gratuity=2.00")(ServerFixture.Printer);
             Assert.Contains("Total:     $10.26" + Line + "--------" + Line + "Gratuity:      $2.00", preAuth);
             Assert.Contains("Grand Total:     $12.26" + Line, preAuth);
         }
@@ -82,11 +82,11 @@ namespace TelroTra.Tests
                 logo.Save("Black.png", ImageFormat.Png);
             try
             {
-                string sent = _server.Print(Path)("Receipt_Printer");
+                string sent = _server.Print(Path)(ServerFixture.Printer);
                 Assert.StartsWith("\x1b@\x1b" + "a\x01\x1b" + "3\x18\x1b*!\x08\0", sent);
                 Assert.DoesNotContain("Corner Bakery", sent);
                 Assert.Contains("1 Main St" + Line, sent);
-                Assert.Contains("**************  REFUND  **************", _server.Print(Path, "TxnType=Refund")("Receipt_Printer"));
+                Assert.Contains("**************  REFUND  **************", _server.Print(Path, "TxnType=Refund")(ServerFixture.Printer));
             }
             finally
             {
@@ -96,7 +96,7 @@ namespace TelroTra.Tests
             File.WriteAllText(@"c:\postest.flg", "");
             try
             {
-                Assert.Equal("", _server.Print(Path)("Receipt_Printer"));
+                Assert.Equal("", _server.Print(Path)(ServerFixture.Printer));
                 string text = File.ReadAllText(@"c:\posout0.txt");
                 Assert.Contains("Corner Bakery\r\n1 Main St\r\n", text);
                 Assert.EndsWith("CUSTOMER COPY\r\n\r\n" + Cut, text);

@@ -16,6 +16,8 @@ namespace TelroTra.Tests
     public class ServerFixture : IDisposable
     {
         public readonly string Url;
+        // the printer that both receipts print on: the setting printername
+        public static readonly string Printer = ConfigurationManager.AppSettings["printername"];
         private readonly NancyHost _nancy;
 
         public ServerFixture()

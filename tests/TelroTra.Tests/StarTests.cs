@@ -10,7 +10,6 @@ namespace TelroTra.Tests
     public class StarTests
     {
         private const string Path = "Star/printreceipt.aspx";
-        private const string Printer = "Receipt_Printer";
         private const string Drawer = "\x1b" + "p`x";
         private readonly ServerFixture _server;
 
@@ -23,7 +22,7 @@ namespace TelroTra.Tests
         public void SalePrintsLinesThenKicksDrawer()
         {
             var sent = _server.Print(Path, "DrawerKick=True");
-            string[] lines = sent(Printer).Split('\n');
+            string[] lines = sent(ServerFixture.Printer).Split('\n');
             string[] expected = {
                 "Corner Bakery", "1 Main St", "Springfield", "Sales Rep: Ann", "Date: 2026-12-18", "Ticket # 1001",
                 "2   Latte" + new string(' ', 28) + "$7.00", "1   Muffin" + new string(' ', 27) + "$3.26",
@@ -37,27 +36,27 @@ namespace TelroTra.Tests
                 Assert.True(found >= 0, "lacks the line " + line);
                 at = found + 1;
             }
-            Assert.EndsWith("MERCHANT COPY\n\n\x1b" + "d\x01" + Drawer, sent(Printer));
+            Assert.EndsWith("MERCHANT COPY\n\n\x1b" + "d\x01" + Drawer, sent(ServerFixture.Printer));
         }
 
         [Fact]
         public void RefundCopiesAndNoSale()
         {
-            string refund = _server.Print(Path, "TxnType=Refund")(Printer);
+            string refund = _server.Print(Path, "TxnType=Refund")(ServerFixture.Printer);
             Assert.Contains("**************  REFUND  **************", refund);
             Assert.DoesNotContain(Drawer, refund);
             // a store whose logo stands for its first header line
-            Assert.Contains("**************  REFUND  **************", _server.Print(Path, "TxnType=Refund", "HeaderLn1=Glow Spa")(Printer));
+            Assert.Contains("**************  REFUND  **************", _server.Print(Path, "TxnType=Refund", "HeaderLn1=Glow Spa")(ServerFixture.Printer));
 
-            Assert.Equal(2, Regex.Matches(_server.Print(Path, "Copies=2")(Printer), "MERCHANT COPY").Count);
+            Assert.Equal(2, Regex.Matches(_server.Print(Path, "Copies=2")(ServerFixture.Printer), "MERCHANT COPY").Count);
 
-            Assert.Equal(Drawer, _server.Print(Path, "Action=NoSale")(Printer));
+            Assert.Equal(Drawer, _server.Print(Path, "Action=NoSale")(ServerFixture.Printer));
         }
 
         [Fact]
         public void ShortFieldsAndGratuityWithoutSpecialType()
         {
-            string sent = _server.Print(Path, "HeaderLn1=Cafe", "PaymentDesc1=EBT", "Gratuity=2.00")(Printer);
+            string sent = _server.Print(Path, "HeaderLn1=Cafe", "PaymentDesc1=EBT", "Gratuity=2.00")(ServerFixture.Printer);
             Assert.Contains("Cafe\n", sent);
             Assert.Contains("\nEBT\n", sent);
             Assert.DoesNotContain("Gratuity", sent);
