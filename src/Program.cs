@@ -1,6 +1,5 @@
 using System;
 using System.Net;
-using System.Security.Authentication;
 
 
 using Nancy;
@@ -22,8 +21,6 @@ namespace TelroTra
         {
             return version;
         }
-        private const SslProtocols _Tls12 = (SslProtocols)0x00000C00;
-        private const SecurityProtocolType Tls12 = (SecurityProtocolType)_Tls12;
         private string _port;
         private Uri _uri;
         private string _proto = "https:";
@@ -33,7 +30,7 @@ namespace TelroTra
 
         public  Program()
         {
-            ServicePointManager.SecurityProtocol = Tls12;
+            ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
             var proto = System.Configuration.ConfigurationManager.AppSettings["protocol"] ?? _proto;
 
             _port = System.Configuration.ConfigurationManager.AppSettings["port"] ?? _defaultport.ToString();
@@ -75,7 +72,7 @@ namespace TelroTra
 
             Updater updater = new Updater();
             Log.Console = true;
-            Log.Event += new EventHandler<LogEventArgs>((Sender_, e) => Log_update_message(e));
+            Log.Event += (sender, e) => Log_update_message(e);
             
             updater.StartMonitoring();
             
