@@ -27,7 +27,7 @@ namespace TelroTra
             // null
             public const Char Nul = (Char)0x00;
             // Backspace
-            public const Char FormFeed = (Char)0x08;
+            public const Char Backspace = (Char)0x08;
             // Escape
             public const Char Escape = (Char)0x1B;
             // Newline
@@ -41,11 +41,11 @@ namespace TelroTra
             // Cancel
             public const Char Cancel = (Char)0x18;
             // LF
-            public const Char DataLinkEscape = (Char)0x0A;
+            public const Char LineFeed = (Char)0x0A;
             // Ctrl-D)
             public const Char EndOfTransmission = (Char)0x04;
             //SOH
-            public const Char FileSeparator = (Char)0x01;
+            public const Char StartOfHeading = (Char)0x01;
 
         }
 

@@ -24,16 +24,16 @@ namespace TelroTra
         private class AsciiControlChars
         {
             public const char Nul = '\0';
-            public const char FormFeed = '\u0008';
+            public const char Backspace = '\u0008';
             public const char Escape = '\u001B';
             public const char Newline = '\u000A';
             public const char GroupSeparator = '\u001D';
             public const char HorizontalTab = '\u0009';
             public const char CarriageReturn = '\u000D';
             public const char Cancel = '\u0018';
-            public const char DataLinkEscape = '\u000A';
+            public const char LineFeed = '\u000A';
             public const char EndOfTransmission = '\u0004';
-            public const char FileSeparator = '\u0001';
+            public const char StartOfHeading = '\u0001';
         }
         //------------------------------------
         private string MakePrintString(int iRecLineChars, string strBuf, string strPrice)
