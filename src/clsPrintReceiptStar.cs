@@ -78,7 +78,7 @@ namespace TelroTra
         public string PrintReceipt(object sender, EventArgs e,System.Collections.Generic.Dictionary <string, string>queryString)
         {    
             string prtInitSpecialFeatures;
-            string PrintThis = "";
+            string headLine1 = "";
             string footLine1 = "";
             string footLine2 = "";
             string footLine3 = "";
@@ -94,8 +94,8 @@ namespace TelroTra
             string QName, QSaleQty;
             string CopyToSign = "";
             string Action1;
-            string spoolit = System.Configuration.ConfigurationManager.AppSettings["printername"];
-            if (!string.IsNullOrEmpty(spoolit)) _printername = spoolit;
+            string printerName = System.Configuration.ConfigurationManager.AppSettings["printername"];
+            if (!string.IsNullOrEmpty(printerName)) _printername = printerName;
             QueryString      = WithoutControlChars(queryString);
             Action1          = QueryString["Action"];
 
@@ -138,56 +138,56 @@ namespace TelroTra
                       prtInitSpecialFeatures = prtInitSpecialFeatures + (char)0x1B + "a" + (char)(3);
                   }
 
-                  PrintThis               = QueryString["HeaderLn1"];
-                  PrintThis                       = PrintThis + (char)27 + "a" + (char)(1);
-                  string footLine2Header   = QueryString["HeaderLn2"];
-                  footLine2Header          = footLine2Header + (char)27 + "a" + (char)(1);
-                  string footLine3Header   = QueryString["HeaderLn3"];
-                  footLine3Header          = footLine3Header + (char)27 + "a" + (char)(1);
-                  string footLine4Header = "";
+                  headLine1               = QueryString["HeaderLn1"];
+                  headLine1                       = headLine1 + (char)27 + "a" + (char)(1);
+                  string headLine2   = QueryString["HeaderLn2"];
+                  headLine2          = headLine2 + (char)27 + "a" + (char)(1);
+                  string headLine3   = QueryString["HeaderLn3"];
+                  headLine3          = headLine3 + (char)27 + "a" + (char)(1);
+                  string headLine4 = "";
                   if (!string.IsNullOrEmpty (QueryString["HeaderLn4"]) && QueryString["HeaderLn4"].Length > 0)
                   {
-                      footLine4Header      = QueryString["HeaderLn4"];
-                      footLine4Header      = footLine4Header + (char)27 + "a" + (char)(1);
+                      headLine4      = QueryString["HeaderLn4"];
+                      headLine4      = headLine4 + (char)27 + "a" + (char)(1);
                   }
-                  string footLine5Header = "";
+                  string headLine5 = "";
                   if (!string.IsNullOrEmpty(QueryString["HeaderLn5"]) && QueryString["HeaderLn5"].Length > 0)
                   {
-                      footLine5Header      = QueryString["HeaderLn5"];
-                      footLine5Header      = footLine5Header + (char)27 + "a" + (char)(1);
+                      headLine5      = QueryString["HeaderLn5"];
+                      headLine5      = headLine5 + (char)27 + "a" + (char)(1);
                   }
-                  string footLine6Header    = (char)27 + "a" + (char)(1);
+                  string detailLines    = (char)27 + "a" + (char)(1);
 
                   if (QueryString.ContainsKey("InvoiceNum") && !string.IsNullOrEmpty(QueryString["InvoiceNum"]))
                   {
                       if (!string.IsNullOrEmpty(QueryString["InvoiceNum"]) && QueryString["InvoiceNum"].Length > 0)
                       {
-                          footLine6Header += "Inv# " + QueryString["InvoiceNum"];
-                          footLine6Header = footLine6Header + (char)27 + "a" + (char)(1);
+                          detailLines += "Inv# " + QueryString["InvoiceNum"];
+                          detailLines = detailLines + (char)27 + "a" + (char)(1);
                       }
                   }
 
-                  footLine6Header         = footLine6Header + "Sales Rep: " + QueryString["SalesRep"];
-                  footLine6Header         = footLine6Header + (char)27 + "a" + (char)(1);
-                  footLine6Header         = footLine6Header + "Date: " + QueryString["Date"];
-                  footLine6Header         = footLine6Header + (char)27 + "a" + (char)(1);
-                  footLine6Header         = footLine6Header + "Ticket # " + QueryString["POS_TicketID"];
+                  detailLines         = detailLines + "Sales Rep: " + QueryString["SalesRep"];
+                  detailLines         = detailLines + (char)27 + "a" + (char)(1);
+                  detailLines         = detailLines + "Date: " + QueryString["Date"];
+                  detailLines         = detailLines + (char)27 + "a" + (char)(1);
+                  detailLines         = detailLines + "Ticket # " + QueryString["POS_TicketID"];
                   if (QueryString.ContainsKey("RPIN") && !string.IsNullOrEmpty(QueryString["RPIN"]))
                   {
                       if (!string.IsNullOrEmpty(QueryString["RPIN"]) && QueryString["RPIN"].Length > 0)
                       {
-                          footLine6Header     = footLine6Header + (char)27 + "a" + (char)(1);
-                          footLine6Header     = footLine6Header + "Rewards PIN # " + QueryString["RPIN"];
-                          footLine6Header     = footLine6Header + (char)27 + "a" + (char)(2);
+                          detailLines     = detailLines + (char)27 + "a" + (char)(1);
+                          detailLines     = detailLines + "Rewards PIN # " + QueryString["RPIN"];
+                          detailLines     = detailLines + (char)27 + "a" + (char)(2);
                       }
                   }
-                  footLine6Header         = footLine6Header + (char)27 + "a" + (char)(1);
+                  detailLines         = detailLines + (char)27 + "a" + (char)(1);
 
                   if (TxnType == "CardValue")
                   {
-                      footLine6Header = footLine6Header + (char)27 + "a" + (char)(1);
-                      footLine6Header = footLine6Header + "Card ending " + QueryString["CardNo"] + ": " + QueryString["CardStatus"];
-                      footLine6Header = footLine6Header + (char)27 + "a" + (char)(2);
+                      detailLines = detailLines + (char)27 + "a" + (char)(1);
+                      detailLines = detailLines + "Card ending " + QueryString["CardNo"] + ": " + QueryString["CardStatus"];
+                      detailLines = detailLines + (char)27 + "a" + (char)(2);
                   }
                   else
                   {
@@ -209,12 +209,12 @@ namespace TelroTra
                           QName = QSaleQty + spaces  + QName;
                           tmpprtBodyline = MakePrintString(42, QName, "$" + QueryString["ProductPrice" + I.ToString()]);
 
-                          footLine6Header = footLine6Header + tmpprtBodyline;
-                          footLine6Header = footLine6Header + (char)27 + "a" + (char)(1);
+                          detailLines = detailLines + tmpprtBodyline;
+                          detailLines = detailLines + (char)27 + "a" + (char)(1);
                           I = I + 1;
                       }
-                      footLine6Header = footLine6Header + "--------";
-                      footLine6Header = footLine6Header + (char)27 + "a" + (char)(1);
+                      detailLines = detailLines + "--------";
+                      detailLines = detailLines + (char)27 + "a" + (char)(1);
 
                       if (QueryString["SubTotal"] == null || QueryString["SubTotal"] == "")
                           SpaceCount       = 0;
@@ -224,8 +224,8 @@ namespace TelroTra
                       spaces = "";
                       for (int i = 0; i <= SpaceCount - 1; i++)
                           spaces = spaces + " ";
-                      footLine6Header = footLine6Header + "Sub Total:" + spaces + "$" + QueryString["SubTotal"];
-                      footLine6Header = footLine6Header + (char)27 + "a" + (char)(1);
+                      detailLines = detailLines + "Sub Total:" + spaces + "$" + QueryString["SubTotal"];
+                      detailLines = detailLines + (char)27 + "a" + (char)(1);
                       
                       if (string.IsNullOrEmpty(QueryString["Tax"]) | QueryString["Tax"] == "")
                           SpaceCount       = 0;
@@ -235,8 +235,8 @@ namespace TelroTra
                       spaces = "";
                       for (int i = 0; i <= SpaceCount - 1; i++)
                           spaces = spaces + " ";
-                      footLine6Header = footLine6Header + "Tax: (" + QueryString["TaxRate"] + "%)" + spaces + "$" + QueryString["Tax"];
-                      footLine6Header                     = footLine6Header + (char)27 + "a" + (char)(1);
+                      detailLines = detailLines + "Tax: (" + QueryString["TaxRate"] + "%)" + spaces + "$" + QueryString["Tax"];
+                      detailLines                     = detailLines + (char)27 + "a" + (char)(1);
                 
                     if (QueryString.ContainsKey("Tax2") && !string.IsNullOrEmpty(QueryString["Tax2"]))
                     {
@@ -248,8 +248,8 @@ namespace TelroTra
                         spaces = "";
                         for (int i = 0; i <= SpaceCount - 1; i++)
                             spaces = spaces + " ";
-                        footLine6Header = footLine6Header + "Tax: (" + QueryString["TaxRate2"] + "%)" + spaces + "$" + QueryString["Tax2"];
-                        footLine6Header = footLine6Header + (char)27 + "a" + (char)(1);
+                        detailLines = detailLines + "Tax: (" + QueryString["TaxRate2"] + "%)" + spaces + "$" + QueryString["Tax2"];
+                        detailLines = detailLines + (char)27 + "a" + (char)(1);
                     }
 
                     if (QueryString.ContainsKey("Tax3") && !string.IsNullOrEmpty(QueryString["Tax3"]))
@@ -263,12 +263,12 @@ namespace TelroTra
                         spaces = "";
                         for (int i = 0; i <= SpaceCount - 1; i++)
                             spaces = spaces + " ";
-                        footLine6Header = footLine6Header + "Tax: (" + QueryString["TaxRate3"] + "%)" + spaces + "$" + QueryString["Tax3"];
-                        footLine6Header = footLine6Header + (char)27 + "a" + (char)(1);
+                        detailLines = detailLines + "Tax: (" + QueryString["TaxRate3"] + "%)" + spaces + "$" + QueryString["Tax3"];
+                        detailLines = detailLines + (char)27 + "a" + (char)(1);
                     }
 
-                    footLine6Header = footLine6Header + "--------";
-                    footLine6Header = footLine6Header + (char)27 + "a" + (char)(1);
+                    detailLines = detailLines + "--------";
+                    detailLines = detailLines + (char)27 + "a" + (char)(1);
 
                     if (QueryString.ContainsKey("Total") && !string.IsNullOrEmpty(QueryString["Total"]))
                     if (string.IsNullOrEmpty(QueryString["Total"]) | QueryString["Total"] == "")
@@ -279,14 +279,14 @@ namespace TelroTra
                       spaces = "";
                       for (int i = 0; i <= SpaceCount - 1; i++)
                           spaces = spaces + " ";
-                      footLine6Header = footLine6Header + "Total:" + spaces + "$" + QueryString["Total"];
-                      footLine6Header = footLine6Header + (char)27 + "a" + (char)(1);
+                      detailLines = detailLines + "Total:" + spaces + "$" + QueryString["Total"];
+                      detailLines = detailLines + (char)27 + "a" + (char)(1);
 
                       if (QueryString.ContainsKey("Gratuity"))
                       if (!string.IsNullOrEmpty(QueryString["Gratuity"]) && QueryString["Gratuity"].Length > 0)
                       if (QueryString["Gratuity"] != "0" && QueryString.ContainsKey("SpecialType") && QueryString["SpecialType"].Replace("'","''") == "PreAuth")
                       {
-                          footLine6Header = footLine6Header + "--------";
+                          detailLines = detailLines + "--------";
                           
                           if (QueryString["Gratuity"] == null || QueryString["Gratuity"] == "")
                               SpaceCount       = 0;
@@ -297,18 +297,18 @@ namespace TelroTra
               
                           for (int i = 0; i <= SpaceCount - 1; i++)
                              spaces = spaces + " ";
-                          footLine6Header = footLine6Header + (char)27 + "a" + (char)(1);
-                          footLine6Header = footLine6Header + "Gratuity:" + spaces + "$" + QueryString["Gratuity"];
-                          footLine6Header = footLine6Header + (char)27 + "a" + (char)(1);
-                          footLine6Header = footLine6Header + "--------";
-                          double CAlc = Convert.ToDouble(QueryString["Total"]) + Convert.ToDouble(QueryString["Gratuity"]);
-                          SpaceCount = 10 - CAlc.ToString().Length;
+                          detailLines = detailLines + (char)27 + "a" + (char)(1);
+                          detailLines = detailLines + "Gratuity:" + spaces + "$" + QueryString["Gratuity"];
+                          detailLines = detailLines + (char)27 + "a" + (char)(1);
+                          detailLines = detailLines + "--------";
+                          double grandTotal = Convert.ToDouble(QueryString["Total"]) + Convert.ToDouble(QueryString["Gratuity"]);
+                          SpaceCount = 10 - grandTotal.ToString().Length;
                           spaces = "";
                           for (int i = 0; i <= SpaceCount - 1; i++)
                               spaces = spaces + " ";
-                          footLine6Header = footLine6Header + (char)27 + "a" + (char)(1);
-                          footLine6Header = footLine6Header + "Grand Total:" + spaces + "$" + String.Format("{0:0.00}", CAlc);
-                          footLine6Header = footLine6Header + (char)27 + "a" + (char)(1);
+                          detailLines = detailLines + (char)27 + "a" + (char)(1);
+                          detailLines = detailLines + "Grand Total:" + spaces + "$" + String.Format("{0:0.00}", grandTotal);
+                          detailLines = detailLines + (char)27 + "a" + (char)(1);
                       }
                        
                       string PrintSig            = "No";
@@ -317,18 +317,18 @@ namespace TelroTra
                       if (QueryString.ContainsKey("Gratuity") && QueryString.ContainsKey("SpecialType"))
                       if (QueryString["Gratuity"] == "0" & QueryString["SpecialType"].Replace("'","''") == "PreAuth")
                       {
-                          footLine6Header = footLine6Header + "--------";
+                          detailLines = detailLines + "--------";
                           spaces = "\t\t   ";
-                          footLine6Header = footLine6Header + (char)27 + "a" + (char)(1);
-                          footLine6Header = footLine6Header + "Gratuity:" + spaces;
-                          footLine6Header = footLine6Header + (char)27 + "a" + (char)(1);
-                          footLine6Header = footLine6Header + "--------";
-                          footLine6Header = footLine6Header + (char)27 + "a" + (char)(1);
-                          footLine6Header = footLine6Header + "Grand Total:" + spaces;
-                          footLine6Header = footLine6Header + (char)27 + "a" + (char)(1);
+                          detailLines = detailLines + (char)27 + "a" + (char)(1);
+                          detailLines = detailLines + "Gratuity:" + spaces;
+                          detailLines = detailLines + (char)27 + "a" + (char)(1);
+                          detailLines = detailLines + "--------";
+                          detailLines = detailLines + (char)27 + "a" + (char)(1);
+                          detailLines = detailLines + "Grand Total:" + spaces;
+                          detailLines = detailLines + (char)27 + "a" + (char)(1);
                       }
                     
-                      footLine6Header = footLine6Header + (char)27 + "a" + (char)(2);
+                      detailLines = detailLines + (char)27 + "a" + (char)(2);
                                
 
 
@@ -336,8 +336,8 @@ namespace TelroTra
                       I = 1;
                       while (I <= PayCount)
                       {
-                          footLine6Header = footLine6Header + QueryString["PaymentDesc" + I.ToString()];
-                          footLine6Header = footLine6Header + (char)27 + "a" + (char)(1);
+                          detailLines = detailLines + QueryString["PaymentDesc" + I.ToString()];
+                          detailLines = detailLines + (char)27 + "a" + (char)(1);
                           if (CopyToSign == "1")
                               PrintSig = "Yes";
                           else if (QueryString["PaymentDesc" + I.ToString()].StartsWith("Cash", StringComparison.Ordinal))
@@ -346,8 +346,8 @@ namespace TelroTra
                               spaces = "";
                               for (int i = 0; i <= SpaceCount - 1; i++)
                                   spaces = spaces + " ";
-                              footLine6Header = footLine6Header + "Change:" + spaces + "$" + QueryString["Change" + I.ToString()];
-                              footLine6Header = footLine6Header + (char)27 + "a" + (char)(1);
+                              detailLines = detailLines + "Change:" + spaces + "$" + QueryString["Change" + I.ToString()];
+                              detailLines = detailLines + (char)27 + "a" + (char)(1);
                           }
                           else if (QueryString["PaymentDesc" + I.ToString()].StartsWith("Credit", StringComparison.Ordinal))
                           {
@@ -355,8 +355,8 @@ namespace TelroTra
                               spaces = "";
                               for (int i = 0; i <= SpaceCount - 1; i++)
                                   spaces = spaces + " ";
-                              footLine6Header = footLine6Header + "Approval Code:" + spaces + QueryString["ApprovalCode" + I.ToString()];
-                              footLine6Header = footLine6Header + (char)27 + "a" + (char)(1);
+                              detailLines = detailLines + "Approval Code:" + spaces + QueryString["ApprovalCode" + I.ToString()];
+                              detailLines = detailLines + (char)27 + "a" + (char)(1);
                               PrintSig = "Yes";
                           }
                           else if (QueryString["PaymentDesc" + I.ToString()].StartsWith("Gift", StringComparison.Ordinal))
@@ -365,20 +365,20 @@ namespace TelroTra
                               spaces = "";
                               for (int i = 0; i <= SpaceCount - 1; i++)
                                   spaces = spaces + " ";
-                              footLine6Header = footLine6Header + "Balance:" + spaces + QueryString["Balance" + I.ToString()];
-                              footLine6Header = footLine6Header + (char)27 + "a" + (char)(1);
+                              detailLines = detailLines + "Balance:" + spaces + QueryString["Balance" + I.ToString()];
+                              detailLines = detailLines + (char)27 + "a" + (char)(1);
                               PrintSig = "Yes";
                           }
                           I = I + 1;
                       }
-                      footLine6Header = footLine6Header + (char)27 + "a" + (char)(2);
+                      detailLines = detailLines + (char)27 + "a" + (char)(2);
 
                       if (PrintSig == "Yes" && (Count > 0 || CopyToSign == "1"))
                       {
-                          footLine6Header = footLine6Header + "____________________________________";
-                          footLine6Header = footLine6Header + (char)27 + "a" + (char)(1);
-                          footLine6Header = footLine6Header + "Customer Signature";
-                          footLine6Header = footLine6Header + (char)27 + "a" + (char)(2);
+                          detailLines = detailLines + "____________________________________";
+                          detailLines = detailLines + (char)27 + "a" + (char)(1);
+                          detailLines = detailLines + "Customer Signature";
+                          detailLines = detailLines + (char)27 + "a" + (char)(2);
                       }
                       
                       footLine1 = QueryString["FooterLn1"];
@@ -398,12 +398,12 @@ namespace TelroTra
                   }
                   if (QueryString["HeaderLn1"].StartsWith("Glow Spa", StringComparison.Ordinal))
                   {
-                        prtBodyLine = "" + prtInitSpecialFeatures + footLine2Header + footLine3Header + footLine4Header + footLine5Header;
+                        prtBodyLine = "" + prtInitSpecialFeatures + headLine2 + headLine3 + headLine4 + headLine5;
                   }
                   else
-                        prtBodyLine = "" + prtInitSpecialFeatures + PrintThis + footLine2Header + footLine3Header + footLine4Header + footLine5Header;
+                        prtBodyLine = "" + prtInitSpecialFeatures + headLine1 + headLine2 + headLine3 + headLine4 + headLine5;
                                
-                  prtBodyLine = prtBodyLine + footLine6Header + footLine1 + footLine2 + footLine3 + footLine4 + footLine5;
+                  prtBodyLine = prtBodyLine + detailLines + footLine1 + footLine2 + footLine3 + footLine4 + footLine5;
                          
                   if( Count == 0 && CopyToSign == "1")
                       prtBodyLine = prtBodyLine + "CUSTOMER COPY";
@@ -695,8 +695,8 @@ namespace TelroTra
                 public void PrintReceipt(List<ReceiptItem> _Lines, long _ReceiptID, string[] _sString)
                 {
                     mPrinterName = "Star TSP100 Cutter (TSP143)";
-                    string spoolit = System.Configuration.ConfigurationManager.AppSettings["printername"];
-                    if (!string.IsNullOrEmpty(spoolit)) mPrinterName = spoolit;
+                    string printerName = System.Configuration.ConfigurationManager.AppSettings["printername"];
+                    if (!string.IsNullOrEmpty(printerName)) mPrinterName = printerName;
                     Document.PrinterSettings.PrinterName = mPrinterName;
 
                     Document.PrintPage += new System.Drawing.Printing.PrintPageEventHandler(Receipt_Print);
