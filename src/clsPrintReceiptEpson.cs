@@ -66,13 +66,13 @@ namespace TelroTra
         public string PrintReceipt(object sender, EventArgs e, Dictionary<String, String> queryString)
         {
 
-            String strTmp1 = "";
+            String strReceipt = "";
             String strBanner;
             String strHeaderLn1 = "", strHeaderLn2, strHeaderLn3, strHeaderLn4, strHeaderLn5;
-            String HeaderText = "";
+            String CopyToSign = "";
             String FooterLn1 = "", FooterLn2 = "", FooterLn3 = "", FooterLn4 = "", FooterLn5 = "";
             short i, j, r;
-            String t1, t2, t3, strTxnType, cCSignText;
+            String t1, t2, t3, strTxnType, PrintSig;
             String tmp1;
             string strAction;
 
@@ -148,40 +148,40 @@ namespace TelroTra
                         strHeaderLn5 += (char)27 + "d" + (char)1;
                     }
 
-                    strTmp1 = (char)27 + "d" + (char)1;
-                    strTmp1 = strTmp1 + (char)27 + "a" + (char)0;
+                    strReceipt = (char)27 + "d" + (char)1;
+                    strReceipt = strReceipt + (char)27 + "a" + (char)0;
                     if (QueryString.ContainsKey("InvoiceNum") && !string.IsNullOrEmpty(QueryString["InvoiceNum"]))
                     {
                         if (!string.IsNullOrEmpty(QueryString["InvoiceNum"]) && (QueryString["InvoiceNum"].Length) > 0)
                         {
-                            strTmp1 = strTmp1 + "Inv# " + QueryString["InvoiceNum"];
-                            strTmp1 += (char)27 + "d" + (char)1;
+                            strReceipt = strReceipt + "Inv# " + QueryString["InvoiceNum"];
+                            strReceipt += (char)27 + "d" + (char)1;
                         }
                     }
-                    strTmp1 = strTmp1 + "Sales Rep: " + QueryString["SalesRep"];
-                    strTmp1 += (char)27 + "d" + (char)1;
-                    strTmp1 = strTmp1 + "Date: " + QueryString["Date"];
-                    strTmp1 += (char)27 + "d" + (char)1;
-                    strTmp1 = strTmp1 + "Ticket # " + QueryString["POS_TicketID"];
+                    strReceipt = strReceipt + "Sales Rep: " + QueryString["SalesRep"];
+                    strReceipt += (char)27 + "d" + (char)1;
+                    strReceipt = strReceipt + "Date: " + QueryString["Date"];
+                    strReceipt += (char)27 + "d" + (char)1;
+                    strReceipt = strReceipt + "Ticket # " + QueryString["POS_TicketID"];
                     if (QueryString.ContainsKey("RPIN") && !string.IsNullOrEmpty(QueryString["RPIN"]))
                     {
                         if (!string.IsNullOrEmpty(QueryString["RPIN"]) && (QueryString["RPIN"].Length > 0))
                         {
-                            strTmp1 += (char)27 + "d" + (char)1;
-                            strTmp1 = strTmp1 + "Rewards PIN # " + QueryString["RPIN"];
-                            strTmp1 += (char)27 + "d" + (char)2;
+                            strReceipt += (char)27 + "d" + (char)1;
+                            strReceipt = strReceipt + "Rewards PIN # " + QueryString["RPIN"];
+                            strReceipt += (char)27 + "d" + (char)2;
                         }
                     }
-                    strTmp1 += (char)27 + "d" + (char)2;
-                    strTmp1 += (char)27 + "d" + (char)1;
+                    strReceipt += (char)27 + "d" + (char)2;
+                    strReceipt += (char)27 + "d" + (char)1;
                     
                     if (strTxnType == "CardValue")
                     {
 
                         //Printing contents of a card transaction
-                        strTmp1 += (char)27 + "d" + (char)1;
-                        strTmp1 = strTmp1 + "Card ending " + QueryString["CardNo"] + ": " + QueryString["CardStatus"];
-                        strTmp1 += (char)27 + "d" + (char)2;
+                        strReceipt += (char)27 + "d" + (char)1;
+                        strReceipt = strReceipt + "Card ending " + QueryString["CardNo"] + ": " + QueryString["CardStatus"];
+                        strReceipt += (char)27 + "d" + (char)2;
 
                     }
                     else
@@ -191,7 +191,7 @@ namespace TelroTra
                         else
                             j = short.Parse(QueryString["TotalProducts"]);
 
-                        strTmp1 += (char)27 + "a" + (char)2;
+                        strReceipt += (char)27 + "a" + (char)2;
                         for (i = 1; i <= j; i++)
                         {// printing all the products
                             t1 = QueryString["ProductQty" + i].ToString();
@@ -203,13 +203,13 @@ namespace TelroTra
                                 t3 = t3 + " ";
                             t2 = t1 + t3 + t2;
                             tmp1 = MakePrintString(42, t2, "$" + QueryString["ProductPrice" + i.ToString()]);
-                            strTmp1 = strTmp1 + tmp1;
-                            strTmp1 += (char)27 + "d" + (char)1;
+                            strReceipt = strReceipt + tmp1;
+                            strReceipt += (char)27 + "d" + (char)1;
                         }
                         // printing subtotal 
 
-                        strTmp1 = strTmp1 + "--------";
-                        strTmp1 += (char)27 + "d" + (char)1;
+                        strReceipt = strReceipt + "--------";
+                        strReceipt += (char)27 + "d" + (char)1;
                         if (QueryString["SubTotal"] == null || QueryString["SubTotal"] == "")
                             r = 0;
                         else
@@ -218,8 +218,8 @@ namespace TelroTra
                         
                         for (int k = 0; k <= (r - 1); k++)
                             t3 = t3 + " ";
-                        strTmp1 = strTmp1 + "Sub Total:" + t3 + "$" + QueryString["SubTotal"];
-                        strTmp1 += (char)27 + "d" + (char)1;
+                        strReceipt = strReceipt + "Sub Total:" + t3 + "$" + QueryString["SubTotal"];
+                        strReceipt += (char)27 + "d" + (char)1;
 
                         // printing tax 
                         if (string.IsNullOrEmpty(QueryString["Tax"]) || QueryString["Tax"] == "")
@@ -230,8 +230,8 @@ namespace TelroTra
                         
                         for (int k = 0; k <= (r - 1); k++)
                             t3 = t3 + " ";
-                        strTmp1 = strTmp1 + "Tax: (" + QueryString["TaxRate"] + "%)" + t3 + "$" + QueryString["Tax"];
-                        strTmp1 += (char)27 + "d" + (char)1;
+                        strReceipt = strReceipt + "Tax: (" + QueryString["TaxRate"] + "%)" + t3 + "$" + QueryString["Tax"];
+                        strReceipt += (char)27 + "d" + (char)1;
 
 
                         if (QueryString.ContainsKey("Tax2") && !string.IsNullOrEmpty(QueryString["Tax2"]))
@@ -243,8 +243,8 @@ namespace TelroTra
                             t3 = "";
                             for (int k = 0; k <= (r - 1); k++)
                                 t3 = t3 + " ";
-                            strTmp1 = strTmp1 + "Tax: (" + QueryString["TaxRate2"] + "%)" + t3 + "$" + QueryString["Tax2"];
-                            strTmp1 += (char)27 + "d" + (char)1;
+                            strReceipt = strReceipt + "Tax: (" + QueryString["TaxRate2"] + "%)" + t3 + "$" + QueryString["Tax2"];
+                            strReceipt += (char)27 + "d" + (char)1;
                         }
 
 
@@ -257,14 +257,14 @@ namespace TelroTra
                             t3 = "";
                             for (int k = 0; k <= (r - 1); k++)
                                 t3 = t3 + " ";
-                            strTmp1 = strTmp1 + "Tax: (" + QueryString["TaxRate3"] + "%)" + t3 + "$" + QueryString["Tax3"];
-                            strTmp1 += (char)27 + "d" + (char)1;
+                            strReceipt = strReceipt + "Tax: (" + QueryString["TaxRate3"] + "%)" + t3 + "$" + QueryString["Tax3"];
+                            strReceipt += (char)27 + "d" + (char)1;
                         }
 
 
                         // printing Total
-                        strTmp1 = strTmp1 + "--------";
-                        strTmp1 += (char)27 + "d" + (char)1;
+                        strReceipt = strReceipt + "--------";
+                        strReceipt += (char)27 + "d" + (char)1;
                         if (QueryString.ContainsKey("Total"))
                             if (!string.IsNullOrEmpty(QueryString["Total"]))
                                 if (string.IsNullOrEmpty(QueryString["Total"]) || QueryString["Total"] == "")
@@ -274,14 +274,14 @@ namespace TelroTra
                         t3 = "";
                         for (int k = 0; k <= (r - 1); k++)
                             t3 = t3 + " ";
-                        strTmp1 = strTmp1 + "Total:" + t3 + "$" + QueryString["Total"];
-                        strTmp1 += (char)27 + "d" + (char)1;
+                        strReceipt = strReceipt + "Total:" + t3 + "$" + QueryString["Total"];
+                        strReceipt += (char)27 + "d" + (char)1;
                         if (QueryString.ContainsKey("Gratuity"))
                             if (!string.IsNullOrEmpty(QueryString["Gratuity"]))
                                 if ((QueryString["Gratuity"].Length > 0))
                                     if (QueryString["Gratuity"] != "0" && QueryString.ContainsKey("SpecialType") && QueryString["SpecialType"].Replace("'", "''") == "PreAuth")
                                     { // handle gratuity if there
-                                        strTmp1 = strTmp1 + "--------";
+                                        strReceipt = strReceipt + "--------";
 
                                         if (QueryString["Gratuity"] == null || QueryString["Gratuity"] == "")
                                             r = 0;
@@ -291,10 +291,10 @@ namespace TelroTra
                                         for (int k = 0; k <= (r - 1); k++)
                                             t3 = t3 + " ";
                                         // Printing Gratuity
-                                        strTmp1 += (char)27 + "d" + (char)1;
-                                        strTmp1 = strTmp1 + "Gratuity:" + t3 + "$" + QueryString["Gratuity"];
-                                        strTmp1 += (char)27 + "d" + (char)1;
-                                        strTmp1 = strTmp1 + "--------";
+                                        strReceipt += (char)27 + "d" + (char)1;
+                                        strReceipt = strReceipt + "Gratuity:" + t3 + "$" + QueryString["Gratuity"];
+                                        strReceipt += (char)27 + "d" + (char)1;
+                                        strReceipt = strReceipt + "--------";
 
                                         // Printing Grand Total 
                                         double dTotal = Convert.ToDouble(QueryString["Total"]) + Convert.ToDouble(QueryString["Gratuity"]);
@@ -302,43 +302,43 @@ namespace TelroTra
                                         t3 = "";
                                         for (int k = 0; k <= (r - 1); k++)
                                             t3 = t3 + " ";
-                                        strTmp1 += (char)27 + "d" + (char)1;
-                                        strTmp1 = strTmp1 + "Grand Total:" + t3 + string.Format("{0:C}", dTotal);
-                                        strTmp1 += (char)27 + "d" + (char)1;
+                                        strReceipt += (char)27 + "d" + (char)1;
+                                        strReceipt = strReceipt + "Grand Total:" + t3 + string.Format("{0:C}", dTotal);
+                                        strReceipt += (char)27 + "d" + (char)1;
                                     }
 
 
 
 
-                        cCSignText = "No";
-                        HeaderText = QueryString.ContainsKey("CopyToSign") ? QueryString["CopyToSign"] : "";
+                        PrintSig = "No";
+                        CopyToSign = QueryString.ContainsKey("CopyToSign") ? QueryString["CopyToSign"] : "";
 
                         if (QueryString.ContainsKey("Gratuity") && QueryString.ContainsKey("SpecialType"))
                             if (QueryString["Gratuity"] == "0" & QueryString["SpecialType"].Replace("'", "''") == "PreAuth")
                             {
-                                strTmp1 = strTmp1 + "--------";
+                                strReceipt = strReceipt + "--------";
 
                                 t3 = "\t\t   ";
                                 // Printing Gratuity
-                                strTmp1 += (char)27 + "d" + (char)1;
-                                strTmp1 = strTmp1 + "Gratuity:" + t3;
-                                strTmp1 += (char)27 + "d" + (char)1;
-                                strTmp1 = strTmp1 + "--------";
+                                strReceipt += (char)27 + "d" + (char)1;
+                                strReceipt = strReceipt + "Gratuity:" + t3;
+                                strReceipt += (char)27 + "d" + (char)1;
+                                strReceipt = strReceipt + "--------";
 
                                 // Printing Grand Total 
-                                strTmp1 += (char)27 + "d" + (char)1;
-                                strTmp1 = strTmp1 + "Grand Total:" + t3;
-                                strTmp1 += (char)27 + "d" + (char)1;
+                                strReceipt += (char)27 + "d" + (char)1;
+                                strReceipt = strReceipt + "Grand Total:" + t3;
+                                strReceipt += (char)27 + "d" + (char)1;
                             }
 
-                        strTmp1 += (char)27 + "d" + (char)2;
+                        strReceipt += (char)27 + "d" + (char)2;
                         i = short.Parse(QueryString["PaymentCount"]);
                         for (j = 1; j <= i; j++)
                         {
-                            strTmp1 += QueryString["PaymentDesc" + j.ToString()];
-                            strTmp1 += (char)27 + "d" + (char)1;
-                            if (HeaderText == "1")
-                                cCSignText = "Yes";
+                            strReceipt += QueryString["PaymentDesc" + j.ToString()];
+                            strReceipt += (char)27 + "d" + (char)1;
+                            if (CopyToSign == "1")
+                                PrintSig = "Yes";
                             else
                                 if (QueryString["PaymentDesc" + j.ToString()].StartsWith("Cash", StringComparison.Ordinal))
                             {
@@ -346,8 +346,8 @@ namespace TelroTra
                                 t3 = "";
                                 for (int k = 0; k <= (r - 1); k++)
                                     t3 = t3 + " ";
-                                strTmp1 = strTmp1 + "Change:" + t3 + "$" + QueryString["Change" + j.ToString()];
-                                strTmp1 += (char)27 + "d" + (char)1;
+                                strReceipt = strReceipt + "Change:" + t3 + "$" + QueryString["Change" + j.ToString()];
+                                strReceipt += (char)27 + "d" + (char)1;
                             }
                             else
                                 if (QueryString["PaymentDesc" + j.ToString()].StartsWith("Cred", StringComparison.Ordinal))
@@ -356,9 +356,9 @@ namespace TelroTra
                                 t3 = "";
                                 for (int k = 0; k <= (r - 1); k++)
                                     t3 = t3 + " ";
-                                strTmp1 = strTmp1 + "Approval Code:" + t3 + QueryString["ApprovalCode" + j.ToString()];
-                                strTmp1 += (char)27 + "d" + (char)1;
-                                cCSignText = "Yes";
+                                strReceipt = strReceipt + "Approval Code:" + t3 + QueryString["ApprovalCode" + j.ToString()];
+                                strReceipt += (char)27 + "d" + (char)1;
+                                PrintSig = "Yes";
                             }
                             else
                                     if (QueryString["PaymentDesc" + j.ToString()].StartsWith("Gift", StringComparison.Ordinal))
@@ -367,23 +367,23 @@ namespace TelroTra
                                 t3 = "";
                                 for (int k = 0; k <= (r - 1); k++)
                                     t3 = t3 + " ";
-                                strTmp1 = strTmp1 + "Balance:" + t3 + QueryString["Balance" + j.ToString()];
-                                strTmp1 += (char)27 + "d" + (char)1;
-                                cCSignText = "Yes";
+                                strReceipt = strReceipt + "Balance:" + t3 + QueryString["Balance" + j.ToString()];
+                                strReceipt += (char)27 + "d" + (char)1;
+                                PrintSig = "Yes";
                             }
 
                         }
 
-                        strTmp1 += (char)27 + "a" + (char)0;
-                         strTmp1 += (char)27 + "d" + (char)2;
-                        strTmp1 += (char)27 + "a" + (char)1;
-                        if ((cCSignText == ("Yes")) && ((re > 0) || (HeaderText == "1")))
+                        strReceipt += (char)27 + "a" + (char)0;
+                         strReceipt += (char)27 + "d" + (char)2;
+                        strReceipt += (char)27 + "a" + (char)1;
+                        if ((PrintSig == ("Yes")) && ((re > 0) || (CopyToSign == "1")))
                         {// customer signature
 
-                            strTmp1 += ("____________________________________");
-                            strTmp1 += (char)27 + "d" + (char)1;
-                            strTmp1 += ("Customer Signature");
-                            strTmp1 += (char)27 + "d" + (char)2;
+                            strReceipt += ("____________________________________");
+                            strReceipt += (char)27 + "d" + (char)1;
+                            strReceipt += ("Customer Signature");
+                            strReceipt += (char)27 + "d" + (char)2;
                         }
 
                         FooterLn1 = QueryString["FooterLn1"];
@@ -420,33 +420,33 @@ namespace TelroTra
                     else
                         t1 = strBanner + strHeaderLn1 + strHeaderLn2 + strHeaderLn3 + strHeaderLn4 + strHeaderLn5;
 
-                    strTmp1 = t1 + strTmp1;
-                    strTmp1 = strTmp1 + FooterLn1 + FooterLn2 + FooterLn3 + FooterLn4 + FooterLn5;
+                    strReceipt = t1 + strReceipt;
+                    strReceipt = strReceipt + FooterLn1 + FooterLn2 + FooterLn3 + FooterLn4 + FooterLn5;
                     // ADD THE CUSTOMER/MERCHANT TEXT
-                    if ((re == 0) && (HeaderText != ("1")))
-                    {//headertext
-                        strTmp1 += ("CUSTOMER COPY");
+                    if ((re == 0) && (CopyToSign != ("1")))
+                    {
+                        strReceipt += ("CUSTOMER COPY");
                     }
                     else
                     {
-                        strTmp1 += ("MERCHANT COPY");
+                        strReceipt += ("MERCHANT COPY");
                     }
                                                             
-                    strTmp1 += (char)27 + "d" + (char)3;
+                    strReceipt += (char)27 + "d" + (char)3;
                                                     
-                    strTmp1 += (char)29 + "VB" + (char)0; //cut
+                    strReceipt += (char)29 + "VB" + (char)0; //cut
                     if ((File.Exists("c:\\postest.flg")))
                     {
                         FileInfo  fn = new FileInfo("c:\\posout" + re.ToString() + ".txt");
                         StreamWriter wt = fn.CreateText();
-                        strTmp1 = strTmp1.Replace((char)27 + "d" + (char)1, "\r\n");
-                        strTmp1 = strTmp1.Replace((char)27 + "d" + (char)2, "\r\n\r\n");
-                        strTmp1 = strTmp1.Replace((char)27 + "d" + (char)3, "\r\n\r\n");
-                        wt.Write(strTmp1);
+                        strReceipt = strReceipt.Replace((char)27 + "d" + (char)1, "\r\n");
+                        strReceipt = strReceipt.Replace((char)27 + "d" + (char)2, "\r\n\r\n");
+                        strReceipt = strReceipt.Replace((char)27 + "d" + (char)3, "\r\n\r\n");
+                        wt.Write(strReceipt);
                         wt.Close();
                     }
                     else
-                        RawPrinterHelper.SendStringToPrinter(_printername, strTmp1);
+                        RawPrinterHelper.SendStringToPrinter(_printername, strReceipt);
                                      
                 }
                 // Cash drawer kick
