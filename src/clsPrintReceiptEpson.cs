@@ -96,92 +96,92 @@ namespace TelroTra
 
 
                     strTxnType = QueryString["TxnType"];
-                    strBanner = (char)AsciiControlChars.Escape + "a" + (char)1;
+                    strBanner = AsciiControlChars.Escape + "a" + (char)1;
                     if (strTxnType == "Refund")
                     {
                         strBanner += ("**************************************");
-                        strBanner += (char)27 + "d" + (char)1;
+                        strBanner += AsciiControlChars.Escape + "d" + (char)1;
                         strBanner += ("**************************************");
-                        strBanner += (char)27 + "d" + (char)1;
+                        strBanner += AsciiControlChars.Escape + "d" + (char)1;
                         strBanner += ("**************  REFUND  **************");
-                        strBanner += (char)27 + "d" + (char)1;
+                        strBanner += AsciiControlChars.Escape + "d" + (char)1;
                         strBanner += ("**************************************");
-                        strBanner += (char)27 + "d" + (char)1;
+                        strBanner += AsciiControlChars.Escape + "d" + (char)1;
                         strBanner += ("**************************************");
-                        strBanner += (char)27 + "d" + (char)3;
+                        strBanner += AsciiControlChars.Escape + "d" + (char)3;
                     }
 
                     else if (strTxnType == "Void")
                     {
                         strBanner += ("**************************************");
-                        strBanner += (char)27 + "d" + (char)1;
+                        strBanner += AsciiControlChars.Escape + "d" + (char)1;
                         strBanner += ("**************************************");
-                        strBanner += (char)27 + "d" + (char)1;
+                        strBanner += AsciiControlChars.Escape + "d" + (char)1;
                         strBanner += ("**************   VOID   **************");
-                        strBanner += (char)27 + "d" + (char)1;
+                        strBanner += AsciiControlChars.Escape + "d" + (char)1;
                         strBanner += ("**************************************");
-                        strBanner += (char)27 + "d" + (char)1;
+                        strBanner += AsciiControlChars.Escape + "d" + (char)1;
                         strBanner += ("**************************************");
-                        strBanner += (char)27 + "d" + (char)3;
+                        strBanner += AsciiControlChars.Escape + "d" + (char)3;
 
                     }
                     // Print Header Section of Receipt  
                   
                     strHeaderLn1 = QueryString["HeaderLn1"];
                     
-                    strHeaderLn1 += (char)27 + "d" + (char)1;
+                    strHeaderLn1 += AsciiControlChars.Escape + "d" + (char)1;
                     strHeaderLn2 = QueryString["HeaderLn2"];
-                    strHeaderLn2 += (char)27 + "d" + (char)1;
+                    strHeaderLn2 += AsciiControlChars.Escape + "d" + (char)1;
                     strHeaderLn3 = QueryString["HeaderLn3"];
-                    strHeaderLn3 += (char)27 + "d" + (char)1;
+                    strHeaderLn3 += AsciiControlChars.Escape + "d" + (char)1;
                     strHeaderLn4 = "";
 
                     if (!string.IsNullOrEmpty(QueryString["HeaderLn4"]) && (QueryString["HeaderLn4"].Length) > 0)
                     {
                         strHeaderLn4 = QueryString["HeaderLn4"];
-                        strHeaderLn4 += (char)27 + "d" + (char)1;
+                        strHeaderLn4 += AsciiControlChars.Escape + "d" + (char)1;
                     }
                     strHeaderLn5 = "";
                     if (!string.IsNullOrEmpty(QueryString["HeaderLn5"]) && (QueryString["HeaderLn5"].Length) > 0)
                     {
                         strHeaderLn5 = QueryString["HeaderLn5"];
-                        strHeaderLn5 += (char)27 + "d" + (char)1;
+                        strHeaderLn5 += AsciiControlChars.Escape + "d" + (char)1;
                     }
 
-                    strReceipt = (char)27 + "d" + (char)1;
-                    strReceipt = strReceipt + (char)27 + "a" + (char)0;
+                    strReceipt = AsciiControlChars.Escape + "d" + (char)1;
+                    strReceipt = strReceipt + AsciiControlChars.Escape + "a" + (char)0;
                     if (QueryString.ContainsKey("InvoiceNum") && !string.IsNullOrEmpty(QueryString["InvoiceNum"]))
                     {
                         if (!string.IsNullOrEmpty(QueryString["InvoiceNum"]) && (QueryString["InvoiceNum"].Length) > 0)
                         {
                             strReceipt = strReceipt + "Inv# " + QueryString["InvoiceNum"];
-                            strReceipt += (char)27 + "d" + (char)1;
+                            strReceipt += AsciiControlChars.Escape + "d" + (char)1;
                         }
                     }
                     strReceipt = strReceipt + "Sales Rep: " + QueryString["SalesRep"];
-                    strReceipt += (char)27 + "d" + (char)1;
+                    strReceipt += AsciiControlChars.Escape + "d" + (char)1;
                     strReceipt = strReceipt + "Date: " + QueryString["Date"];
-                    strReceipt += (char)27 + "d" + (char)1;
+                    strReceipt += AsciiControlChars.Escape + "d" + (char)1;
                     strReceipt = strReceipt + "Ticket # " + QueryString["POS_TicketID"];
                     if (QueryString.ContainsKey("RPIN") && !string.IsNullOrEmpty(QueryString["RPIN"]))
                     {
                         if (!string.IsNullOrEmpty(QueryString["RPIN"]) && (QueryString["RPIN"].Length > 0))
                         {
-                            strReceipt += (char)27 + "d" + (char)1;
+                            strReceipt += AsciiControlChars.Escape + "d" + (char)1;
                             strReceipt = strReceipt + "Rewards PIN # " + QueryString["RPIN"];
-                            strReceipt += (char)27 + "d" + (char)2;
+                            strReceipt += AsciiControlChars.Escape + "d" + (char)2;
                         }
                     }
-                    strReceipt += (char)27 + "d" + (char)2;
-                    strReceipt += (char)27 + "d" + (char)1;
+                    strReceipt += AsciiControlChars.Escape + "d" + (char)2;
+                    strReceipt += AsciiControlChars.Escape + "d" + (char)1;
                     
                     if (strTxnType == "CardValue")
                     {
 
                         //Printing contents of a card transaction
-                        strReceipt += (char)27 + "d" + (char)1;
+                        strReceipt += AsciiControlChars.Escape + "d" + (char)1;
                         strReceipt = strReceipt + "Card ending " + QueryString["CardNo"] + ": " + QueryString["CardStatus"];
-                        strReceipt += (char)27 + "d" + (char)2;
+                        strReceipt += AsciiControlChars.Escape + "d" + (char)2;
 
                     }
                     else
@@ -191,7 +191,7 @@ namespace TelroTra
                         else
                             j = short.Parse(QueryString["TotalProducts"]);
 
-                        strReceipt += (char)27 + "a" + (char)2;
+                        strReceipt += AsciiControlChars.Escape + "a" + (char)2;
                         for (i = 1; i <= j; i++)
                         {// printing all the products
                             t1 = QueryString["ProductQty" + i].ToString();
@@ -204,12 +204,12 @@ namespace TelroTra
                             t2 = t1 + t3 + t2;
                             tmp1 = MakePrintString(42, t2, "$" + QueryString["ProductPrice" + i.ToString()]);
                             strReceipt = strReceipt + tmp1;
-                            strReceipt += (char)27 + "d" + (char)1;
+                            strReceipt += AsciiControlChars.Escape + "d" + (char)1;
                         }
                         // printing subtotal 
 
                         strReceipt = strReceipt + "--------";
-                        strReceipt += (char)27 + "d" + (char)1;
+                        strReceipt += AsciiControlChars.Escape + "d" + (char)1;
                         if (QueryString["SubTotal"] == null || QueryString["SubTotal"] == "")
                             r = 0;
                         else
@@ -219,7 +219,7 @@ namespace TelroTra
                         for (int k = 0; k <= (r - 1); k++)
                             t3 = t3 + " ";
                         strReceipt = strReceipt + "Sub Total:" + t3 + "$" + QueryString["SubTotal"];
-                        strReceipt += (char)27 + "d" + (char)1;
+                        strReceipt += AsciiControlChars.Escape + "d" + (char)1;
 
                         // printing tax 
                         if (string.IsNullOrEmpty(QueryString["Tax"]) || QueryString["Tax"] == "")
@@ -231,7 +231,7 @@ namespace TelroTra
                         for (int k = 0; k <= (r - 1); k++)
                             t3 = t3 + " ";
                         strReceipt = strReceipt + "Tax: (" + QueryString["TaxRate"] + "%)" + t3 + "$" + QueryString["Tax"];
-                        strReceipt += (char)27 + "d" + (char)1;
+                        strReceipt += AsciiControlChars.Escape + "d" + (char)1;
 
 
                         if (QueryString.ContainsKey("Tax2") && !string.IsNullOrEmpty(QueryString["Tax2"]))
@@ -244,7 +244,7 @@ namespace TelroTra
                             for (int k = 0; k <= (r - 1); k++)
                                 t3 = t3 + " ";
                             strReceipt = strReceipt + "Tax: (" + QueryString["TaxRate2"] + "%)" + t3 + "$" + QueryString["Tax2"];
-                            strReceipt += (char)27 + "d" + (char)1;
+                            strReceipt += AsciiControlChars.Escape + "d" + (char)1;
                         }
 
 
@@ -258,13 +258,13 @@ namespace TelroTra
                             for (int k = 0; k <= (r - 1); k++)
                                 t3 = t3 + " ";
                             strReceipt = strReceipt + "Tax: (" + QueryString["TaxRate3"] + "%)" + t3 + "$" + QueryString["Tax3"];
-                            strReceipt += (char)27 + "d" + (char)1;
+                            strReceipt += AsciiControlChars.Escape + "d" + (char)1;
                         }
 
 
                         // printing Total
                         strReceipt = strReceipt + "--------";
-                        strReceipt += (char)27 + "d" + (char)1;
+                        strReceipt += AsciiControlChars.Escape + "d" + (char)1;
                         if (QueryString.ContainsKey("Total"))
                             if (!string.IsNullOrEmpty(QueryString["Total"]))
                                 if (string.IsNullOrEmpty(QueryString["Total"]) || QueryString["Total"] == "")
@@ -275,7 +275,7 @@ namespace TelroTra
                         for (int k = 0; k <= (r - 1); k++)
                             t3 = t3 + " ";
                         strReceipt = strReceipt + "Total:" + t3 + "$" + QueryString["Total"];
-                        strReceipt += (char)27 + "d" + (char)1;
+                        strReceipt += AsciiControlChars.Escape + "d" + (char)1;
                         if (QueryString.ContainsKey("Gratuity"))
                             if (!string.IsNullOrEmpty(QueryString["Gratuity"]))
                                 if ((QueryString["Gratuity"].Length > 0))
@@ -291,9 +291,9 @@ namespace TelroTra
                                         for (int k = 0; k <= (r - 1); k++)
                                             t3 = t3 + " ";
                                         // Printing Gratuity
-                                        strReceipt += (char)27 + "d" + (char)1;
+                                        strReceipt += AsciiControlChars.Escape + "d" + (char)1;
                                         strReceipt = strReceipt + "Gratuity:" + t3 + "$" + QueryString["Gratuity"];
-                                        strReceipt += (char)27 + "d" + (char)1;
+                                        strReceipt += AsciiControlChars.Escape + "d" + (char)1;
                                         strReceipt = strReceipt + "--------";
 
                                         // Printing Grand Total 
@@ -302,9 +302,9 @@ namespace TelroTra
                                         t3 = "";
                                         for (int k = 0; k <= (r - 1); k++)
                                             t3 = t3 + " ";
-                                        strReceipt += (char)27 + "d" + (char)1;
+                                        strReceipt += AsciiControlChars.Escape + "d" + (char)1;
                                         strReceipt = strReceipt + "Grand Total:" + t3 + string.Format("{0:C}", dTotal);
-                                        strReceipt += (char)27 + "d" + (char)1;
+                                        strReceipt += AsciiControlChars.Escape + "d" + (char)1;
                                     }
 
 
@@ -320,23 +320,23 @@ namespace TelroTra
 
                                 t3 = "\t\t   ";
                                 // Printing Gratuity
-                                strReceipt += (char)27 + "d" + (char)1;
+                                strReceipt += AsciiControlChars.Escape + "d" + (char)1;
                                 strReceipt = strReceipt + "Gratuity:" + t3;
-                                strReceipt += (char)27 + "d" + (char)1;
+                                strReceipt += AsciiControlChars.Escape + "d" + (char)1;
                                 strReceipt = strReceipt + "--------";
 
                                 // Printing Grand Total 
-                                strReceipt += (char)27 + "d" + (char)1;
+                                strReceipt += AsciiControlChars.Escape + "d" + (char)1;
                                 strReceipt = strReceipt + "Grand Total:" + t3;
-                                strReceipt += (char)27 + "d" + (char)1;
+                                strReceipt += AsciiControlChars.Escape + "d" + (char)1;
                             }
 
-                        strReceipt += (char)27 + "d" + (char)2;
+                        strReceipt += AsciiControlChars.Escape + "d" + (char)2;
                         i = short.Parse(QueryString["PaymentCount"]);
                         for (j = 1; j <= i; j++)
                         {
                             strReceipt += QueryString["PaymentDesc" + j.ToString()];
-                            strReceipt += (char)27 + "d" + (char)1;
+                            strReceipt += AsciiControlChars.Escape + "d" + (char)1;
                             if (CopyToSign == "1")
                                 PrintSig = "Yes";
                             else
@@ -347,7 +347,7 @@ namespace TelroTra
                                 for (int k = 0; k <= (r - 1); k++)
                                     t3 = t3 + " ";
                                 strReceipt = strReceipt + "Change:" + t3 + "$" + QueryString["Change" + j.ToString()];
-                                strReceipt += (char)27 + "d" + (char)1;
+                                strReceipt += AsciiControlChars.Escape + "d" + (char)1;
                             }
                             else
                                 if (QueryString["PaymentDesc" + j.ToString()].StartsWith("Cred", StringComparison.Ordinal))
@@ -357,7 +357,7 @@ namespace TelroTra
                                 for (int k = 0; k <= (r - 1); k++)
                                     t3 = t3 + " ";
                                 strReceipt = strReceipt + "Approval Code:" + t3 + QueryString["ApprovalCode" + j.ToString()];
-                                strReceipt += (char)27 + "d" + (char)1;
+                                strReceipt += AsciiControlChars.Escape + "d" + (char)1;
                                 PrintSig = "Yes";
                             }
                             else
@@ -368,37 +368,37 @@ namespace TelroTra
                                 for (int k = 0; k <= (r - 1); k++)
                                     t3 = t3 + " ";
                                 strReceipt = strReceipt + "Balance:" + t3 + QueryString["Balance" + j.ToString()];
-                                strReceipt += (char)27 + "d" + (char)1;
+                                strReceipt += AsciiControlChars.Escape + "d" + (char)1;
                                 PrintSig = "Yes";
                             }
 
                         }
 
-                        strReceipt += (char)27 + "a" + (char)0;
-                         strReceipt += (char)27 + "d" + (char)2;
-                        strReceipt += (char)27 + "a" + (char)1;
+                        strReceipt += AsciiControlChars.Escape + "a" + (char)0;
+                         strReceipt += AsciiControlChars.Escape + "d" + (char)2;
+                        strReceipt += AsciiControlChars.Escape + "a" + (char)1;
                         if ((PrintSig == ("Yes")) && ((re > 0) || (CopyToSign == "1")))
                         {// customer signature
 
                             strReceipt += ("____________________________________");
-                            strReceipt += (char)27 + "d" + (char)1;
+                            strReceipt += AsciiControlChars.Escape + "d" + (char)1;
                             strReceipt += ("Customer Signature");
-                            strReceipt += (char)27 + "d" + (char)2;
+                            strReceipt += AsciiControlChars.Escape + "d" + (char)2;
                         }
 
                         FooterLn1 = QueryString["FooterLn1"];
-                        FooterLn1 += (char)27 + "d" + (char)1;
+                        FooterLn1 += AsciiControlChars.Escape + "d" + (char)1;
                         FooterLn2 = QueryString["FooterLn2"];
-                        FooterLn2 += (char)27 + "d" + (char)1;
+                        FooterLn2 += AsciiControlChars.Escape + "d" + (char)1;
                         FooterLn3 = QueryString["FooterLn3"];
-                        FooterLn3 += (char)27 + "d" + (char)1;
+                        FooterLn3 += AsciiControlChars.Escape + "d" + (char)1;
                         FooterLn4 = QueryString["FooterLn4"];
-                        FooterLn4 += (char)27 + "d" + (char)1;
+                        FooterLn4 += AsciiControlChars.Escape + "d" + (char)1;
                         FooterLn5 = "";
                         if (!string.IsNullOrEmpty(QueryString["FooterLn5"]) && (QueryString["FooterLn5"].Length) > 0)
                         {
                             FooterLn5 = QueryString["FooterLn5"];
-                            FooterLn5 += (char)27 + "d" + (char)3;
+                            FooterLn5 += AsciiControlChars.Escape + "d" + (char)3;
                         }
                     }
 
@@ -432,16 +432,16 @@ namespace TelroTra
                         strReceipt += ("MERCHANT COPY");
                     }
                                                             
-                    strReceipt += (char)27 + "d" + (char)3;
+                    strReceipt += AsciiControlChars.Escape + "d" + (char)3;
                                                     
-                    strReceipt += (char)29 + "VB" + (char)0; //cut
+                    strReceipt += AsciiControlChars.GroupSeparator + "VB" + (char)0; //cut
                     if ((File.Exists("c:\\postest.flg")))
                     {
                         FileInfo  fn = new FileInfo("c:\\posout" + re.ToString() + ".txt");
                         StreamWriter wt = fn.CreateText();
-                        strReceipt = strReceipt.Replace((char)27 + "d" + (char)1, "\r\n");
-                        strReceipt = strReceipt.Replace((char)27 + "d" + (char)2, "\r\n\r\n");
-                        strReceipt = strReceipt.Replace((char)27 + "d" + (char)3, "\r\n\r\n");
+                        strReceipt = strReceipt.Replace(AsciiControlChars.Escape + "d" + (char)1, "\r\n");
+                        strReceipt = strReceipt.Replace(AsciiControlChars.Escape + "d" + (char)2, "\r\n\r\n");
+                        strReceipt = strReceipt.Replace(AsciiControlChars.Escape + "d" + (char)3, "\r\n\r\n");
                         wt.Write(strReceipt);
                         wt.Close();
                     }
@@ -474,7 +474,7 @@ namespace TelroTra
         public void PopDrawer()
         {
 
-            string strOut = (char)27 + "p" + (char)0 + "<" + "x";
+            string strOut = AsciiControlChars.Escape + "p" + (char)0 + "<" + "x";
             RawPrinterHelper.SendStringToPrinter(_printername, strOut);
 
 
@@ -525,9 +525,9 @@ namespace TelroTra
             using (var stream = new MemoryStream())
             using (var writer = new BinaryWriter(stream))
             {
-                writer.Write((char)AsciiControlChars.Escape);
+                writer.Write(AsciiControlChars.Escape);
                 writer.Write((char)64);
-                writer.Write((char)AsciiControlChars.Escape);
+                writer.Write(AsciiControlChars.Escape);
                 writer.Write((char)97);
                 writer.Write(Convert.ToByte(1));
                 RenderLogo(writer);
@@ -551,7 +551,7 @@ namespace TelroTra
             // The printer command to set linefeed size is: ESC 3 n
             // (27 48 n). We want to set the n = 24 dots (see ESC*
             // command below).
-            bw.Write((char)27);
+            bw.Write(AsciiControlChars.Escape);
             bw.Write((char)51);
             bw.Write(Convert.ToByte(24));
             int offset = 0;
@@ -562,7 +562,7 @@ namespace TelroTra
                 // The printer command to start writing an bitmap of
                 // 24 dots high is: ESC * m nL nH.
 
-                bw.Write((char)27);
+                bw.Write(AsciiControlChars.Escape);
                 bw.Write((char)42);
                 bw.Write(Convert.ToByte(33));
                 bw.Write(width[0]);
@@ -615,10 +615,10 @@ namespace TelroTra
                 // should advance those 24 rows we just printed
                 offset = offset + 24;
                 // Feed a line to print the chunk
-                bw.Write((char)10);
+                bw.Write(AsciiControlChars.Newline);
             }
             // Restore the line spacing to the default of 30 dots
-            bw.Write((char)27);
+            bw.Write(AsciiControlChars.Escape);
             bw.Write((char)51);
             bw.Write(Convert.ToByte(30));
 

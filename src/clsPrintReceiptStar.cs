@@ -110,84 +110,84 @@ namespace TelroTra
                 while( Count <  CopyCount)
                 {  
                   string TxnType = QueryString["TxnType"];
-                  prtInitSpecialFeatures = (char)0x1B + "a" + (char)(1);  
+                  prtInitSpecialFeatures = AsciiControlChars.Escape + "a" + (char)(1);  
                   if (TxnType == "Refund")
                   {
                       prtInitSpecialFeatures = prtInitSpecialFeatures + "**************************************";
-                      prtInitSpecialFeatures = prtInitSpecialFeatures + (char)0x1B + "a" + (char)(1);
+                      prtInitSpecialFeatures = prtInitSpecialFeatures + AsciiControlChars.Escape + "a" + (char)(1);
                       prtInitSpecialFeatures = prtInitSpecialFeatures + "**************************************";
-                      prtInitSpecialFeatures = prtInitSpecialFeatures + (char)0x1B + "a" + (char)(1);
+                      prtInitSpecialFeatures = prtInitSpecialFeatures + AsciiControlChars.Escape + "a" + (char)(1);
                       prtInitSpecialFeatures = prtInitSpecialFeatures + "**************  REFUND  **************";
-                      prtInitSpecialFeatures = prtInitSpecialFeatures + (char)0x1B + "a" + (char)(1);
+                      prtInitSpecialFeatures = prtInitSpecialFeatures + AsciiControlChars.Escape + "a" + (char)(1);
                       prtInitSpecialFeatures = prtInitSpecialFeatures + "**************************************";
-                      prtInitSpecialFeatures = prtInitSpecialFeatures + (char)0x1B + "a" + (char)(1);
+                      prtInitSpecialFeatures = prtInitSpecialFeatures + AsciiControlChars.Escape + "a" + (char)(1);
                       prtInitSpecialFeatures = prtInitSpecialFeatures + "**************************************";
-                      prtInitSpecialFeatures = prtInitSpecialFeatures + (char)0x1B + "a" + (char)(3);
+                      prtInitSpecialFeatures = prtInitSpecialFeatures + AsciiControlChars.Escape + "a" + (char)(3);
                   }
                   else if (TxnType == "Void")
                   {
                       prtInitSpecialFeatures = prtInitSpecialFeatures + "**************************************";
-                      prtInitSpecialFeatures = prtInitSpecialFeatures + (char)0x1B + "a" + (char)(1);
+                      prtInitSpecialFeatures = prtInitSpecialFeatures + AsciiControlChars.Escape + "a" + (char)(1);
                       prtInitSpecialFeatures = prtInitSpecialFeatures + "**************************************";
-                      prtInitSpecialFeatures = prtInitSpecialFeatures + (char)0x1B + "a" + (char)(1);
+                      prtInitSpecialFeatures = prtInitSpecialFeatures + AsciiControlChars.Escape + "a" + (char)(1);
                       prtInitSpecialFeatures = prtInitSpecialFeatures + "**************   VOID   **************";
-                      prtInitSpecialFeatures = prtInitSpecialFeatures + (char)0x1B + "a" + (char)(1);
+                      prtInitSpecialFeatures = prtInitSpecialFeatures + AsciiControlChars.Escape + "a" + (char)(1);
                       prtInitSpecialFeatures = prtInitSpecialFeatures + "**************************************";
-                      prtInitSpecialFeatures = prtInitSpecialFeatures + (char)0x1B + "a" + (char)(1);
+                      prtInitSpecialFeatures = prtInitSpecialFeatures + AsciiControlChars.Escape + "a" + (char)(1);
                       prtInitSpecialFeatures = prtInitSpecialFeatures + "**************************************";
-                      prtInitSpecialFeatures = prtInitSpecialFeatures + (char)0x1B + "a" + (char)(3);
+                      prtInitSpecialFeatures = prtInitSpecialFeatures + AsciiControlChars.Escape + "a" + (char)(3);
                   }
 
                   headLine1               = QueryString["HeaderLn1"];
-                  headLine1                       = headLine1 + (char)27 + "a" + (char)(1);
+                  headLine1                       = headLine1 + AsciiControlChars.Escape + "a" + (char)(1);
                   string headLine2   = QueryString["HeaderLn2"];
-                  headLine2          = headLine2 + (char)27 + "a" + (char)(1);
+                  headLine2          = headLine2 + AsciiControlChars.Escape + "a" + (char)(1);
                   string headLine3   = QueryString["HeaderLn3"];
-                  headLine3          = headLine3 + (char)27 + "a" + (char)(1);
+                  headLine3          = headLine3 + AsciiControlChars.Escape + "a" + (char)(1);
                   string headLine4 = "";
                   if (!string.IsNullOrEmpty (QueryString["HeaderLn4"]) && QueryString["HeaderLn4"].Length > 0)
                   {
                       headLine4      = QueryString["HeaderLn4"];
-                      headLine4      = headLine4 + (char)27 + "a" + (char)(1);
+                      headLine4      = headLine4 + AsciiControlChars.Escape + "a" + (char)(1);
                   }
                   string headLine5 = "";
                   if (!string.IsNullOrEmpty(QueryString["HeaderLn5"]) && QueryString["HeaderLn5"].Length > 0)
                   {
                       headLine5      = QueryString["HeaderLn5"];
-                      headLine5      = headLine5 + (char)27 + "a" + (char)(1);
+                      headLine5      = headLine5 + AsciiControlChars.Escape + "a" + (char)(1);
                   }
-                  string detailLines    = (char)27 + "a" + (char)(1);
+                  string detailLines    = AsciiControlChars.Escape + "a" + (char)(1);
 
                   if (QueryString.ContainsKey("InvoiceNum") && !string.IsNullOrEmpty(QueryString["InvoiceNum"]))
                   {
                       if (!string.IsNullOrEmpty(QueryString["InvoiceNum"]) && QueryString["InvoiceNum"].Length > 0)
                       {
                           detailLines += "Inv# " + QueryString["InvoiceNum"];
-                          detailLines = detailLines + (char)27 + "a" + (char)(1);
+                          detailLines = detailLines + AsciiControlChars.Escape + "a" + (char)(1);
                       }
                   }
 
                   detailLines         = detailLines + "Sales Rep: " + QueryString["SalesRep"];
-                  detailLines         = detailLines + (char)27 + "a" + (char)(1);
+                  detailLines         = detailLines + AsciiControlChars.Escape + "a" + (char)(1);
                   detailLines         = detailLines + "Date: " + QueryString["Date"];
-                  detailLines         = detailLines + (char)27 + "a" + (char)(1);
+                  detailLines         = detailLines + AsciiControlChars.Escape + "a" + (char)(1);
                   detailLines         = detailLines + "Ticket # " + QueryString["POS_TicketID"];
                   if (QueryString.ContainsKey("RPIN") && !string.IsNullOrEmpty(QueryString["RPIN"]))
                   {
                       if (!string.IsNullOrEmpty(QueryString["RPIN"]) && QueryString["RPIN"].Length > 0)
                       {
-                          detailLines     = detailLines + (char)27 + "a" + (char)(1);
+                          detailLines     = detailLines + AsciiControlChars.Escape + "a" + (char)(1);
                           detailLines     = detailLines + "Rewards PIN # " + QueryString["RPIN"];
-                          detailLines     = detailLines + (char)27 + "a" + (char)(2);
+                          detailLines     = detailLines + AsciiControlChars.Escape + "a" + (char)(2);
                       }
                   }
-                  detailLines         = detailLines + (char)27 + "a" + (char)(1);
+                  detailLines         = detailLines + AsciiControlChars.Escape + "a" + (char)(1);
 
                   if (TxnType == "CardValue")
                   {
-                      detailLines = detailLines + (char)27 + "a" + (char)(1);
+                      detailLines = detailLines + AsciiControlChars.Escape + "a" + (char)(1);
                       detailLines = detailLines + "Card ending " + QueryString["CardNo"] + ": " + QueryString["CardStatus"];
-                      detailLines = detailLines + (char)27 + "a" + (char)(2);
+                      detailLines = detailLines + AsciiControlChars.Escape + "a" + (char)(2);
                   }
                   else
                   {
@@ -210,11 +210,11 @@ namespace TelroTra
                           tmpprtBodyline = MakePrintString(42, QName, "$" + QueryString["ProductPrice" + I.ToString()]);
 
                           detailLines = detailLines + tmpprtBodyline;
-                          detailLines = detailLines + (char)27 + "a" + (char)(1);
+                          detailLines = detailLines + AsciiControlChars.Escape + "a" + (char)(1);
                           I = I + 1;
                       }
                       detailLines = detailLines + "--------";
-                      detailLines = detailLines + (char)27 + "a" + (char)(1);
+                      detailLines = detailLines + AsciiControlChars.Escape + "a" + (char)(1);
 
                       if (QueryString["SubTotal"] == null || QueryString["SubTotal"] == "")
                           SpaceCount       = 0;
@@ -225,7 +225,7 @@ namespace TelroTra
                       for (int i = 0; i <= SpaceCount - 1; i++)
                           spaces = spaces + " ";
                       detailLines = detailLines + "Sub Total:" + spaces + "$" + QueryString["SubTotal"];
-                      detailLines = detailLines + (char)27 + "a" + (char)(1);
+                      detailLines = detailLines + AsciiControlChars.Escape + "a" + (char)(1);
                       
                       if (string.IsNullOrEmpty(QueryString["Tax"]) | QueryString["Tax"] == "")
                           SpaceCount       = 0;
@@ -236,7 +236,7 @@ namespace TelroTra
                       for (int i = 0; i <= SpaceCount - 1; i++)
                           spaces = spaces + " ";
                       detailLines = detailLines + "Tax: (" + QueryString["TaxRate"] + "%)" + spaces + "$" + QueryString["Tax"];
-                      detailLines                     = detailLines + (char)27 + "a" + (char)(1);
+                      detailLines                     = detailLines + AsciiControlChars.Escape + "a" + (char)(1);
                 
                     if (QueryString.ContainsKey("Tax2") && !string.IsNullOrEmpty(QueryString["Tax2"]))
                     {
@@ -249,7 +249,7 @@ namespace TelroTra
                         for (int i = 0; i <= SpaceCount - 1; i++)
                             spaces = spaces + " ";
                         detailLines = detailLines + "Tax: (" + QueryString["TaxRate2"] + "%)" + spaces + "$" + QueryString["Tax2"];
-                        detailLines = detailLines + (char)27 + "a" + (char)(1);
+                        detailLines = detailLines + AsciiControlChars.Escape + "a" + (char)(1);
                     }
 
                     if (QueryString.ContainsKey("Tax3") && !string.IsNullOrEmpty(QueryString["Tax3"]))
@@ -264,11 +264,11 @@ namespace TelroTra
                         for (int i = 0; i <= SpaceCount - 1; i++)
                             spaces = spaces + " ";
                         detailLines = detailLines + "Tax: (" + QueryString["TaxRate3"] + "%)" + spaces + "$" + QueryString["Tax3"];
-                        detailLines = detailLines + (char)27 + "a" + (char)(1);
+                        detailLines = detailLines + AsciiControlChars.Escape + "a" + (char)(1);
                     }
 
                     detailLines = detailLines + "--------";
-                    detailLines = detailLines + (char)27 + "a" + (char)(1);
+                    detailLines = detailLines + AsciiControlChars.Escape + "a" + (char)(1);
 
                     if (QueryString.ContainsKey("Total") && !string.IsNullOrEmpty(QueryString["Total"]))
                     if (string.IsNullOrEmpty(QueryString["Total"]) | QueryString["Total"] == "")
@@ -280,7 +280,7 @@ namespace TelroTra
                       for (int i = 0; i <= SpaceCount - 1; i++)
                           spaces = spaces + " ";
                       detailLines = detailLines + "Total:" + spaces + "$" + QueryString["Total"];
-                      detailLines = detailLines + (char)27 + "a" + (char)(1);
+                      detailLines = detailLines + AsciiControlChars.Escape + "a" + (char)(1);
 
                       if (QueryString.ContainsKey("Gratuity"))
                       if (!string.IsNullOrEmpty(QueryString["Gratuity"]) && QueryString["Gratuity"].Length > 0)
@@ -297,18 +297,18 @@ namespace TelroTra
               
                           for (int i = 0; i <= SpaceCount - 1; i++)
                              spaces = spaces + " ";
-                          detailLines = detailLines + (char)27 + "a" + (char)(1);
+                          detailLines = detailLines + AsciiControlChars.Escape + "a" + (char)(1);
                           detailLines = detailLines + "Gratuity:" + spaces + "$" + QueryString["Gratuity"];
-                          detailLines = detailLines + (char)27 + "a" + (char)(1);
+                          detailLines = detailLines + AsciiControlChars.Escape + "a" + (char)(1);
                           detailLines = detailLines + "--------";
                           double grandTotal = Convert.ToDouble(QueryString["Total"]) + Convert.ToDouble(QueryString["Gratuity"]);
                           SpaceCount = 10 - grandTotal.ToString().Length;
                           spaces = "";
                           for (int i = 0; i <= SpaceCount - 1; i++)
                               spaces = spaces + " ";
-                          detailLines = detailLines + (char)27 + "a" + (char)(1);
+                          detailLines = detailLines + AsciiControlChars.Escape + "a" + (char)(1);
                           detailLines = detailLines + "Grand Total:" + spaces + "$" + String.Format("{0:0.00}", grandTotal);
-                          detailLines = detailLines + (char)27 + "a" + (char)(1);
+                          detailLines = detailLines + AsciiControlChars.Escape + "a" + (char)(1);
                       }
                        
                       string PrintSig            = "No";
@@ -319,16 +319,16 @@ namespace TelroTra
                       {
                           detailLines = detailLines + "--------";
                           spaces = "\t\t   ";
-                          detailLines = detailLines + (char)27 + "a" + (char)(1);
+                          detailLines = detailLines + AsciiControlChars.Escape + "a" + (char)(1);
                           detailLines = detailLines + "Gratuity:" + spaces;
-                          detailLines = detailLines + (char)27 + "a" + (char)(1);
+                          detailLines = detailLines + AsciiControlChars.Escape + "a" + (char)(1);
                           detailLines = detailLines + "--------";
-                          detailLines = detailLines + (char)27 + "a" + (char)(1);
+                          detailLines = detailLines + AsciiControlChars.Escape + "a" + (char)(1);
                           detailLines = detailLines + "Grand Total:" + spaces;
-                          detailLines = detailLines + (char)27 + "a" + (char)(1);
+                          detailLines = detailLines + AsciiControlChars.Escape + "a" + (char)(1);
                       }
                     
-                      detailLines = detailLines + (char)27 + "a" + (char)(2);
+                      detailLines = detailLines + AsciiControlChars.Escape + "a" + (char)(2);
                                
 
 
@@ -337,7 +337,7 @@ namespace TelroTra
                       while (I <= PayCount)
                       {
                           detailLines = detailLines + QueryString["PaymentDesc" + I.ToString()];
-                          detailLines = detailLines + (char)27 + "a" + (char)(1);
+                          detailLines = detailLines + AsciiControlChars.Escape + "a" + (char)(1);
                           if (CopyToSign == "1")
                               PrintSig = "Yes";
                           else if (QueryString["PaymentDesc" + I.ToString()].StartsWith("Cash", StringComparison.Ordinal))
@@ -347,7 +347,7 @@ namespace TelroTra
                               for (int i = 0; i <= SpaceCount - 1; i++)
                                   spaces = spaces + " ";
                               detailLines = detailLines + "Change:" + spaces + "$" + QueryString["Change" + I.ToString()];
-                              detailLines = detailLines + (char)27 + "a" + (char)(1);
+                              detailLines = detailLines + AsciiControlChars.Escape + "a" + (char)(1);
                           }
                           else if (QueryString["PaymentDesc" + I.ToString()].StartsWith("Credit", StringComparison.Ordinal))
                           {
@@ -356,7 +356,7 @@ namespace TelroTra
                               for (int i = 0; i <= SpaceCount - 1; i++)
                                   spaces = spaces + " ";
                               detailLines = detailLines + "Approval Code:" + spaces + QueryString["ApprovalCode" + I.ToString()];
-                              detailLines = detailLines + (char)27 + "a" + (char)(1);
+                              detailLines = detailLines + AsciiControlChars.Escape + "a" + (char)(1);
                               PrintSig = "Yes";
                           }
                           else if (QueryString["PaymentDesc" + I.ToString()].StartsWith("Gift", StringComparison.Ordinal))
@@ -366,34 +366,34 @@ namespace TelroTra
                               for (int i = 0; i <= SpaceCount - 1; i++)
                                   spaces = spaces + " ";
                               detailLines = detailLines + "Balance:" + spaces + QueryString["Balance" + I.ToString()];
-                              detailLines = detailLines + (char)27 + "a" + (char)(1);
+                              detailLines = detailLines + AsciiControlChars.Escape + "a" + (char)(1);
                               PrintSig = "Yes";
                           }
                           I = I + 1;
                       }
-                      detailLines = detailLines + (char)27 + "a" + (char)(2);
+                      detailLines = detailLines + AsciiControlChars.Escape + "a" + (char)(2);
 
                       if (PrintSig == "Yes" && (Count > 0 || CopyToSign == "1"))
                       {
                           detailLines = detailLines + "____________________________________";
-                          detailLines = detailLines + (char)27 + "a" + (char)(1);
+                          detailLines = detailLines + AsciiControlChars.Escape + "a" + (char)(1);
                           detailLines = detailLines + "Customer Signature";
-                          detailLines = detailLines + (char)27 + "a" + (char)(2);
+                          detailLines = detailLines + AsciiControlChars.Escape + "a" + (char)(2);
                       }
                       
                       footLine1 = QueryString["FooterLn1"];
-                      footLine1 = footLine1 + (char)27 + "a" + (char)(1);
+                      footLine1 = footLine1 + AsciiControlChars.Escape + "a" + (char)(1);
                       footLine2 = QueryString["FooterLn2"];
-                      footLine2 = footLine2 + (char)27 + "a" + (char)(1);
+                      footLine2 = footLine2 + AsciiControlChars.Escape + "a" + (char)(1);
                       footLine3 = QueryString["FooterLn3"];
-                      footLine3 = footLine3 + (char)27 + "a" + (char)(1);
+                      footLine3 = footLine3 + AsciiControlChars.Escape + "a" + (char)(1);
                       footLine4 = QueryString["FooterLn4"];
-                      footLine4 = footLine4 + (char)27 + "a" + (char)(1);
+                      footLine4 = footLine4 + AsciiControlChars.Escape + "a" + (char)(1);
                       footLine5 = "";
                       if (!string.IsNullOrEmpty(QueryString["FooterLn5"]) && QueryString["FooterLn5"].Length > 0)
                       {
                           footLine5 = QueryString["FooterLn5"];
-                          footLine5 = footLine5 + (char)27 + "a" + (char)(3);
+                          footLine5 = footLine5 + AsciiControlChars.Escape + "a" + (char)(3);
                       }
                   }
                   if (QueryString["HeaderLn1"].StartsWith("Glow Spa", StringComparison.Ordinal))
@@ -410,8 +410,8 @@ namespace TelroTra
                   else
                       prtBodyLine                 = prtBodyLine + "MERCHANT COPY";
 
-                  prtBodyLine                 = prtBodyLine + (char)27 + "a" + (char)(3);
-                  prtBodyLine                 = prtBodyLine + (char)27 + "d" + (char)1;
+                  prtBodyLine                 = prtBodyLine + AsciiControlChars.Escape + "a" + (char)(3);
+                  prtBodyLine                 = prtBodyLine + AsciiControlChars.Escape + "d" + (char)1;
 
                   List<ReceiptItem> Items = new List<ReceiptItem>();
                   Receipt rec = new Receipt();
@@ -421,13 +421,11 @@ namespace TelroTra
                       Items.Add(new ReceiptItem("Item " + i, i, i));
                   }
                   var mySeparator = new[]{
-                                 char.ToString ((char)(27))
-                               + char.ToString ((char)(97))
-                               + char.ToString ((char)(1))
+                                 AsciiControlChars.Escape + "a" + (char)(1)
                                          };
 
-                  prtBodyLine = prtBodyLine.Replace(char.ToString((char)(27)) + char.ToString((char)(97)) + char.ToString((char)(2)), "\n\n");
-                  prtBodyLine = prtBodyLine.Replace(char.ToString((char)(27)) + char.ToString((char)(97)) + char.ToString((char)(3)), "\n\n");
+                  prtBodyLine = prtBodyLine.Replace(AsciiControlChars.Escape + "a" + (char)(2), "\n\n");
+                  prtBodyLine = prtBodyLine.Replace(AsciiControlChars.Escape + "a" + (char)(3), "\n\n");
                   string[] SplitString = prtBodyLine.Split(mySeparator, StringSplitOptions.None);
 
                   rec.PrintReceipt(Items, 2015L, SplitString);
@@ -449,7 +447,7 @@ namespace TelroTra
         //---------------------------------------------------------
         public void PopDrawer()
         {
-            string drawerCommand = "\x1b" + "p" + "`" + "x";
+            string drawerCommand = AsciiControlChars.Escape + "p" + "`" + "x";
             RawPrinterHelper.SendStringToPrinter(_printername, drawerCommand);
         }
 
