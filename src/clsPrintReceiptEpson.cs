@@ -194,7 +194,7 @@ namespace TelroTra
                         strReceipt += AsciiControlChars.Escape + "a" + (char)2;
                         for (i = 1; i <= j; i++)
                         {// printing all the products
-                            t1 = QueryString["ProductQty" + i].ToString();
+                            t1 = QueryString["ProductQty" + i];
                             t2 = QueryString["Product" + i.ToString()];
                             r = (short)(4 - t1.Length);
                             t3 = "";
@@ -607,7 +607,7 @@ namespace TelroTra
                             }
                             k |= (byte)((v ? 1 : 0)  <<  (7 - b) );
                         }
-                        bw.Write(Convert.ToByte(k));
+                        bw.Write(k);
                     }
                 }
 

@@ -200,7 +200,7 @@ namespace TelroTra
 
                       while (I <= TotalProds)
                       {
-                          QSaleQty = QueryString["ProductQty" + I].ToString();
+                          QSaleQty = QueryString["ProductQty" + I];
                           QName = QueryString["Product" + I.ToString()];
                           SpaceCount = 4 - QSaleQty.Length;
                           spaces = "";
@@ -697,7 +697,7 @@ namespace TelroTra
                     if (!string.IsNullOrEmpty(printerName)) mPrinterName = printerName;
                     Document.PrinterSettings.PrinterName = mPrinterName;
 
-                    Document.PrintPage += new System.Drawing.Printing.PrintPageEventHandler(Receipt_Print);
+                    Document.PrintPage += Receipt_Print;
                     try
                     {
                         ReceiptID = _ReceiptID;
